@@ -1,0 +1,14 @@
+using System.Text.Json;
+using Alrolio.NetworkMonitor.Shared;
+
+namespace Alrolio.Hook;
+
+/// <summary>
+/// Ordered from least to most restrictive: Allow, Ask, Deny.
+/// </summary>
+public enum VerdictAction
+{
+    Allow,
+    Ask,
+    Deny,
+}
