@@ -28,9 +28,9 @@ public static class UserWritableLayout
         () => BrowserFamily.LegacyMarkerDir,
     };
 
-    private static readonly SecurityIdentifier Users = new(WellKnownSidType.BuiltinUsersSid, null);
-    private static readonly SecurityIdentifier System_ = new(WellKnownSidType.LocalSystemSid, null);
-    private static readonly SecurityIdentifier Admins = new(WellKnownSidType.BuiltinAdministratorsSid, null);
+    internal static readonly SecurityIdentifier Users = new(WellKnownSidType.BuiltinUsersSid, null);
+    internal static readonly SecurityIdentifier System_ = new(WellKnownSidType.LocalSystemSid, null);
+    internal static readonly SecurityIdentifier Admins = new(WellKnownSidType.BuiltinAdministratorsSid, null);
 
     private const InheritanceFlags SubtreeInherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
 
@@ -362,9 +362,11 @@ public static class UserWritableLayout
         try { return UsersHaveModify(dir); } catch { return false; }
     }
 
-    private static bool UsersCanWriteDir(string dir)
+    internal static bool UsersCanWriteDir(string dir) => UsersCanWrite(new DirectoryInfo(dir).GetAccessControl());
+
+    internal static bool UsersCanWrite(FileSystemSecurity security)
     {
-        var rules = new DirectoryInfo(dir).GetAccessControl()
+        var rules = security
             .GetAccessRules(true, true, typeof(SecurityIdentifier))
             .Cast<FileSystemAccessRule>();
         // Built on each call; Authenticated Users and Everyone are included because either would

@@ -50,7 +50,7 @@ public static class Program
             builder.Logging.AddProvider(new Alrolio.NetworkMonitor.Shared.RotatingFileLoggerProvider(
                 System.IO.Path.Combine(logDir, "policy-daemon.log"),
                 maxBytes: 8L * 1024L * 1024L,
-                minLevel: LogLevel.Debug));
+                minimum: LogLevel.Debug));
         }
         // Debug-level diagnostics so `[connect] api_url` misconfig shows.
         builder.Logging.SetMinimumLevel(LogLevel.Debug);
