@@ -181,7 +181,7 @@ public static class AlrolioConfig
     }
 
     /// <summary>Parse the key/value pairs of one [section] of an INI-style config file.</summary>
-    private static Dictionary<string, string> ReadIniSection(string path, string section)
+    public static Dictionary<string, string> ReadIniSection(string path, string section)
     {
         var kv = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (!File.Exists(path)) return kv;

@@ -28,7 +28,8 @@ public static class PolicyPaths
 
     /// <summary>The per-user fallback when the machine subtree can't be written: LocalApplicationData\Alrolio.</summary>
     public static string FallbackUserDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alrolio");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+        "Alrolio");
 
     /// <summary>The fallback folder in every user profile on the device.</summary>
     public static IEnumerable<string> AllProfileFallbackDirs() =>
