@@ -19,7 +19,7 @@ public static class PolicyDirSecurity
     [
         PolicyPaths.MachinePolicyPath, PolicyPaths.MachinePolicyEtagPath, PolicyPaths.MachineEffectiveGuardPath,
         PolicyPaths.MachineCatalogPath, PolicyPaths.MachinePacPath, PolicyPaths.MachineCaBundlePath,
-        AlrolioConfig.MachineConfigPath, DeviceIdentity.FilePath, QuarantineState.StatePath,
+        AlrolioConfig.MachineConfigPath, DeviceIdentity.FilePath, QuarantineState.StatePath, BrowserHostGrant.GrantPath,
     ];
 
     public static bool WriteProtected(string path, string text, Action<string>? log) =>

@@ -148,7 +148,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
         // Recorded for every exchange, including transport failures with status 0; only sizes go
         // to the log, never body bytes.
         ActivityLog.Record("GET", url, statusCode, sw.ElapsedMilliseconds, (int)bytes,
-            reason: null, error: transportError);
+            summary: null, error: transportError);
 
         // Re-point health accounting: a failed poll to a RE-POINTED origin
         // counts toward reverting to the enrolment origin; a success re-arms.
@@ -284,7 +284,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
         }
         sw.Stop();
         ActivityLog.Record("GET", url, statusCode, sw.ElapsedMilliseconds, (int)bytes,
-            reason: null, error: transportError);
+            summary: null, error: transportError);
 
         // Any other status, an empty body or a transport error leaves every local file and setting
         // untouched.

@@ -1,27 +1,14 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.Hook;
 
 public static class CodexAdapter
 {
     /// <summary>Hook event names accepted from Codex.</summary>
-    public static readonly HashSet<string> ValidEvents = new(System.StringComparer.Ordinal)
-    {
-        "SessionStart",
-        "SessionEnd",
-        "PreToolUse",
-        "PostToolUse",
-        "UserPromptSubmit",
-        "Stop",
-        "SubagentStart",
-        "SubagentStop",
-        "PreCompact",
-        "PostCompact",
-        "PermissionRequest",
-        "Interrupt",
-    };
+    public static readonly HashSet<string> ValidEvents = new(CodexManagedConfig.Events, System.StringComparer.Ordinal);
 
     /// <summary>Extract the file paths Codex's patch block touches.</summary>
     public static List<string> PatchPaths(string? patch)
