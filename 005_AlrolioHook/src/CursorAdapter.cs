@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Alrolio.BrainAgent.Adapters;
 
 namespace Alrolio.Hook;
 

@@ -47,7 +47,7 @@ public static class EventRouter
     /// Maps an invoking <c>--app</c> (process) to its event log 'process' label,
     /// falling back to the profile when no app is given.
     /// </summary>
-    public static string ProcessFor(string app, string? profile = null)
+    public static string ProcessFor(string? app, string? profile = null)
     {
         // An empty app falls back to the profile, then to "claude"; unknown names also map to
         // "claude".
@@ -392,7 +392,7 @@ public static class EventRouter
         else
         {
             state.GuardAllowed++;
-            ActivityLog.RecordVerdict(toolName, "allow", checkResult.Rule);
+            ActivityLog.RecordVerdict(toolName, "allow", checkResult.Rule, null);
             SessionStore.Save(state);
         }
 

@@ -130,7 +130,7 @@ internal static class ManagedHooks
     /// matcher (Read|Grep|WebFetch added for enforcement.PreToolUse/ToolPolicies compile coverage)
     /// plus SubagentStop + Notification/PreCompact observability. The desktop app replaces the
     /// drop-in with its own set at startup, so this one is the defaults-before-first-launch copy.</summary>
-    static readonly (string Name, string? Matcher, int Timeout)[] ClaudeEvents =
+    internal static readonly (string Name, string? Matcher, int Timeout)[] ClaudeEvents =
     {
         ("SessionStart", "startup", 10),
         ("UserPromptSubmit", null, 10),

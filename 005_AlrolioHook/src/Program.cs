@@ -19,6 +19,7 @@ internal static class Program
         string? editor = null;
         string? gemUninstallEditor = null;
         string? installManaged = null;
+        string? managedState = null;
         bool activeState = true;
         bool explain = false;
         string? hookEvent = null;
@@ -37,6 +38,7 @@ internal static class Program
             else if (args[i] == "--install-codex") { editor = "codex"; }
             else if (args[i] == "--install-managed" && i + 1 < args.Length) { installManaged = args[++i]; activeState = true; }
             else if (args[i] == "--uninstall-managed" && i + 1 < args.Length) { installManaged = args[++i]; activeState = false; }
+            else if (args[i] == "--managed-state" && i + 1 < args.Length) { managedState = args[++i]; }
             else if (args[i] == "--install-gemini") { editor = "gemini"; }
             else if (args[i] == "--install-cline") { editor = "cline"; }
             else if (args[i] == "--install-opencode") { editor = "opencode"; }
@@ -49,6 +51,15 @@ internal static class Program
             else if (args[i] == "--uninstall-cline") { gemUninstallEditor = "cline"; }
             else if (args[i] == "--uninstall-opencode") { gemUninstallEditor = "opencode"; }
             else if (args[i] == "--uninstall-antigravity") { gemUninstallEditor = "antigravity"; }
+        }
+
+        // Managed state: whether one host's managed enforcement is installed, for the desktop app.
+        if (managedState != null)
+        {
+            var state = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?> { ["managed"] = managedState, ["installed"] = ManagedHooks.IsManaged(managedState) });
+            using var o = Console.OpenStandardOutput();
+            o.Write(state, 0, state.Length); o.Flush();
+            return 0;
         }
 
         // Managed global hooks mode: install or remove the managed hook for one host.
@@ -171,7 +182,7 @@ internal static class Program
                 HookOutcome cOut;
                 // This call passes profile unchanged, possibly null, where most other hosts fall
                 // back to a default profile name.
-                try { cOut = EventRouter.Handle(norm.Input, profile, process); }
+                try { cOut = EventRouter.Handle(norm.normalized, profile, process); }
                 catch (Exception ex)
                 {
                     try { Console.Error.WriteLine("wax-hook[cursor]: " + ex.GetType().Name + ": " + ex.Message); } catch { }
@@ -193,7 +204,7 @@ internal static class Program
                 var evt = JsonHelpers.GetString(root, "agent_action_name");
                 var norm = WindsurfAdapter.Normalize(root);
                 HookOutcome o;
-                try { o = EventRouter.Handle(norm.Input, profile, process); }
+                try { o = EventRouter.Handle(norm.Element, profile, process); }
                 catch (Exception ex)
                 {
                     try { Console.Error.WriteLine("wax-hook[windsurf]: " + ex.GetType().Name + ": " + ex.Message); } catch { }
@@ -210,7 +221,7 @@ internal static class Program
                 var norm = CodexAdapter.Normalize(root);
                 HookOutcome out2;
                 // A missing --profile falls back to the "codex" profile.
-                try { out2 = EventRouter.Handle(norm.Input, profile ?? "codex", process); }
+                try { out2 = EventRouter.Handle(norm.Payload, profile ?? "codex", process); }
                 catch (Exception ex)
                 {
                     try { Console.Error.WriteLine("wax-hook[codex]: " + ex.GetType().Name + ": " + ex.Message); } catch { }
@@ -294,7 +305,7 @@ internal static class Program
                 HookOutcome ag;
                 try
                 {
-                    ag = EventRouter.Handle(ToElement(agEvent.Value.e), profile ?? "antigravity", process);
+                    ag = EventRouter.Handle(ToElement(agEvent.Value.Doc), profile ?? "antigravity", process);
                 }
                 catch (Exception ex)
                 {
@@ -323,7 +334,7 @@ internal static class Program
                 HookOutcome g;
                 // Normalize returns a JsonObject, so it is turned back into a JsonElement, the
                 // type Handle takes.
-                try { g = EventRouter.Handle(ToElement(norm.Input), profile ?? "gemini", process); }
+                try { g = EventRouter.Handle(ToElement(norm.Payload), profile ?? "gemini", process); }
                 catch (Exception ex)
                 {
                     try { Console.Error.WriteLine("wax-hook[gemini]: " + ex.GetType().Name + ": " + ex.Message); } catch { }
@@ -392,7 +403,7 @@ internal static class Program
                 if (string.IsNullOrEmpty(evt)) evt = JsonHelpers.GetString(root, "hook_event_name");
                 var norm = CopilotAdapter.Normalize(root);
                 HookOutcome o;
-                try { o = EventRouter.Handle(norm.Input, profile, process); }
+                try { o = EventRouter.Handle(norm.Payload, profile, process); }
                 catch (Exception ex)
                 {
                     try { Console.Error.WriteLine("wax-hook[copilot]: " + ex.GetType().Name + ": " + ex.Message); } catch { }
