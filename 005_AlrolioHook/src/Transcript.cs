@@ -144,9 +144,10 @@ public static class Transcript
         var slice = startOffset > 0 && startOffset <= bytes.Length ? bytes[startOffset..] : bytes;
         var textAll = System.Text.Encoding.UTF8.GetString(slice);
         var linesAll = textAll.Split('\n');
-        // On resume the first line is skipped even if the offset lands exactly on a line start, so
-        // a complete record there is lost.
-        int startLine = (startOffset > 0 && linesAll.Length > 0) ? 1 : 0; // skip first line on resume
+        // On resume the first line is skipped as possibly partial, unless the offset lands exactly
+        // on a line start.
+        int startLine = (startOffset > 0 && linesAll.Length > 0
+                         && (startOffset > bytes.Length || bytes[startOffset - 1] != (byte)'\n')) ? 1 : 0;
 
         var models = new HashSet<string>();
         int toolUses = 0;
