@@ -28,9 +28,10 @@ public static class UserWritableLayout
         () => BrowserFamily.LegacyMarkerDir,
     };
 
-    internal static readonly SecurityIdentifier Users = new(WellKnownSidType.BuiltinUsersSid, null);
-    internal static readonly SecurityIdentifier System_ = new(WellKnownSidType.LocalSystemSid, null);
-    internal static readonly SecurityIdentifier Admins = new(WellKnownSidType.BuiltinAdministratorsSid, null);
+    // Built on use, so the type still loads where Windows principals don't exist.
+    internal static SecurityIdentifier Users => new(WellKnownSidType.BuiltinUsersSid, null);
+    internal static SecurityIdentifier System_ => new(WellKnownSidType.LocalSystemSid, null);
+    internal static SecurityIdentifier Admins => new(WellKnownSidType.BuiltinAdministratorsSid, null);
 
     private const InheritanceFlags SubtreeInherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
 

@@ -139,7 +139,7 @@ public sealed class HealthWorker : BackgroundService
             Services: new ServiceStates(
                 NetworkMonitor: true,
                 CoworkWatcher: ProcessRunning("AlrolioCoworkWatcher"),
-                PolicyDaemon: ServiceRunning("AlrolioPolicyDaemon")),
+                PolicyDaemon: ServiceRunning("GarmeDor")),
             QuicSuppression: BuildQuicSuppression(),
             LocalInference: BuildLocalInference(),
             Doh: BuildDoh(),
