@@ -26,6 +26,23 @@ internal static class Built
         return home;
     }
 
+    /// <summary>Points HOME (so the user config file) at a new home connected to <paramref name="apiUrl"/>
+    /// until disposed; <paramref name="config"/> adds further config lines.</summary>
+    public static IDisposable ConnectedHome(string apiUrl, string config = "")
+    {
+        var home = NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".alrolio"));
+        File.WriteAllText(Path.Combine(home, ".alrolio", "config"), $"[connect]\napi_url = {apiUrl}\napi_key = wax_sk_test\n{config}");
+        var saved = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", home);
+        return new Restore(() => Environment.SetEnvironmentVariable("HOME", saved));
+    }
+
+    private sealed class Restore(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
+
     public static (int Code, string Out, string Err) Run(string program, IEnumerable<string> args, string home,
         string? stdin = null, IDictionary<string, string>? env = null, string? cwd = null)
     {
