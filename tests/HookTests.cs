@@ -51,8 +51,17 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
         Assert.Equal("acme-claude", (string)Sent("/runs/daily/").Single()["body"]!["agent_slug"]!);
 
         Hook(Event("PostToolUse", ",\"tool_name\":\"Read\",\"tool_input\":{\"file_path\":\"a.txt\"},\"tool_response\":{\"content\":\"x\"}"));
-        Assert.Equal("Read", (string)Sent("/spans/").Single()["body"]!["spans"]![0]!["name"]!);
         Assert.Contains(Sent("/steps/"), r => (string)r["body"]!["steps"]![0]!["step_name"]! == "hook:tool_use:Read");
+
+        // The other observed events each record their step (and the tool and subagent ones a span).
+        Hook(Event("PostToolUseFailure", ",\"tool_name\":\"Bash\",\"error\":\"exit 1\""));
+        Hook(Event("SubagentStart", ",\"agent_id\":\"a1\",\"agent_type\":\"explore\""));
+        Hook(Event("SubagentStop", ",\"agent_id\":\"a1\",\"agent_type\":\"explore\""));
+        Hook(Event("TeammateIdle"));
+        Hook(Event("Notification", ",\"message\":\"waiting\""));
+        var names = Sent("/steps/").Select(r => (string)r["body"]!["steps"]![0]!["step_name"]!).ToList();
+        Assert.Superset(new HashSet<string> { "hook:tool_failure", "hook:subagent_start", "hook:subagent_stop", "hook:teammate_idle", "hook:notification" }, names.ToHashSet());
+        Assert.Equal(["Read", "Bash", "subagent:explore", "teammate_idle"], Sent("/spans/").Select(r => (string)r["body"]!["spans"]![0]!["name"]!));
 
         var transcript = Transcript("msg_1");
         var stop = Event("Stop", $",\"transcript_path\":\"{transcript}\"");
@@ -238,7 +247,11 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
             Assert.Equal($$"""{"managed":"{{host}}","installed":false}""", Hook("", env, "--managed-state", host).Out);
         }
         Assert.Equal(1, Hook("", env, "--install-managed", "nosuchhost").Code);
-        unrooted.ForEach(File.Delete);
+        foreach (var f in unrooted)
+        {
+            File.Delete(f);
+            if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(f)!).Any()) Directory.Delete(Path.GetDirectoryName(f)!);
+        }
     }
 
     [Fact]

@@ -98,6 +98,37 @@ public sealed class MonitorTests(ControlPlane cp) : IClassFixture<ControlPlane>,
     }
 
     [Fact]
+    public void BlockedProcessesAreThePolicysAndTheQuarantinedOnes()
+    {
+        Directory.CreateDirectory(PolicyPaths.MachinePolicyDir);
+        QuarantineState.Write(true, ["zzq", "EVILBOT"], "test");
+        try
+        {
+            File.WriteAllText(PolicyPaths.MachinePolicyPath, """{"block_processes":[" evilbot ","",5]}""");
+            Assert.Equal(["evilbot", "zzq"], WfpBlocker.GetBlockedProcessPatterns());
+            // A broken policy file still blocks the quarantined processes.
+            File.WriteAllText(PolicyPaths.MachinePolicyPath, "{not json");
+            Assert.Equal(["zzq", "EVILBOT"], WfpBlocker.GetBlockedProcessPatterns());
+        }
+        finally
+        {
+            File.Delete(QuarantineState.StatePath);
+        }
+    }
+
+    [Fact]
+    public async Task WithoutAnEnrollmentTheCaptureCaIsSelfSigned()
+    {
+        var state = new CaptureState();
+        var worker = new EnrollmentWorker(state, NullLogger<EnrollmentWorker>.Instance);
+        await worker.StartAsync(CancellationToken.None);
+        var ca = Wait(() => state.Ca);
+        await worker.StopAsync(CancellationToken.None);
+        Assert.False(ca.IsEnrolled);
+        Assert.Equal(ca.Certificate.Subject, ca.Certificate.Issuer);
+    }
+
+    [Fact]
     public void QuicNamesTakeTheProcessOfTheirDnsAnswerAndOnlyCatalogHostsPass()
     {
         var correlator = new FlowCorrelator(new EtwSubscriber(NullLogger<EtwSubscriber>.Instance));

@@ -62,13 +62,7 @@ public sealed class FlowEmitter : BackgroundService
         var url = apiUrl.TrimEnd('/') + IngestPath;
         var body = new Dictionary<string, object?>
         {
-            ["device"] = new Dictionary<string, object?>
-            {
-                ["hardware_uuid"] = HardwareIdentity.ReadOrUnknown(),
-                ["hostname"] = Environment.MachineName,
-                ["os"] = "Windows",
-                ["os_version"] = Environment.OSVersion.Version.ToString(),
-            },
+            ["device"] = Capture.SpoolUploadWorker.Device(),
             ["flows"] = batch,
         };
         var sw = Stopwatch.StartNew();

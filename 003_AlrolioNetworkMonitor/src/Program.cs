@@ -414,7 +414,7 @@ public sealed class WfpBlocker : BackgroundService
         _lastProcessRescan = now;
     }
 
-    private static List<string> GetBlockedProcessPatterns()
+    internal static List<string> GetBlockedProcessPatterns()
     {
         var path = PolicyPaths.MachinePolicyPath;
         if (!File.Exists(path)) return new List<string>();
