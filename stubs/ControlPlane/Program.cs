@@ -63,16 +63,16 @@ app.Use(async (ctx, next) =>
 });
 
 // ── Observe API ─────────────────────────────────────────────────────────────
-Run NewRun(string slug, string date, string startedAt, string source)
+Run NewRun(string startedAt, string source)
 {
-    var run = new Run(Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), slug, date, startedAt, source);
+    var run = new Run(Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), startedAt, source);
     runs[run.Id] = run;
     return run;
 }
 
 app.MapPost("/api/v1/observe/runs/start/", (HttpContext ctx) =>
 {
-    var run = NewRun(Str(Body(ctx), "agent_slug"), DateTime.UtcNow.ToString("yyyy-MM-dd"), NowIso(), Str(Body(ctx), "agent_name"));
+    var run = NewRun(NowIso(), Str(Body(ctx), "agent_name"));
     return Results.Json(new { run_id = run.Id, workflow_id = run.WorkflowId, started_at = run.StartedAt });
 });
 
@@ -86,7 +86,7 @@ app.MapPost("/api/v1/observe/runs/daily/", (HttpContext ctx) =>
     var id = dailyRuns.GetOrAdd((slug, date), _ =>
     {
         created = true;
-        return NewRun(slug, date, date + "T00:00:00.000000Z", Str(body, "agent_type")).Id;
+        return NewRun(date + "T00:00:00.000000Z", Str(body, "agent_type")).Id;
     });
     var run = runs[id];
     return Results.Json(new
@@ -221,12 +221,10 @@ JsonObject? ReadJson(string path)
     catch { return null; }
 }
 
-sealed class Run(string id, string workflowId, string agentSlug, string date, string startedAt, string source)
+sealed class Run(string id, string workflowId, string startedAt, string source)
 {
     public string Id { get; } = id;
     public string WorkflowId { get; } = workflowId;
-    public string AgentSlug { get; } = agentSlug;
-    public string Date { get; } = date;
     public string StartedAt { get; } = startedAt;
     public string Source { get; } = source;
     public string Status { get; set; } = "running";
