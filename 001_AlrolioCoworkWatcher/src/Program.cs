@@ -45,9 +45,9 @@ public static class Program
         var state = WatchState.Load(StatePath);
         while (true)
         {
-            Pass(folder, client, slug, state);
-            // A dry run sends nothing, so it must not mark any line as sent.
-            if (!dryRun) state.Save(StatePath);
+            // A dry run sends nothing, so it must not mark any line as sent; a pass that moved no
+            // offset leaves the state file as it is.
+            if (Pass(folder, client, slug, state) && !dryRun) state.Save(StatePath);
             if (once) return 0;
             Thread.Sleep(PassInterval);
         }
@@ -63,7 +63,8 @@ public static class Program
         return "";
     }
 
-    internal static void Pass(string folder, ObserveClient client, string slug, WatchState state)
+    /// <returns>whether any file's offset moved</returns>
+    internal static bool Pass(string folder, ObserveClient client, string slug, WatchState state)
     {
         var events = new List<CoworkEvent>();
         var offsets = new Dictionary<string, long>();
@@ -90,7 +91,7 @@ public static class Program
             var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
             var run = client.StartDailyRun(slug, AgentType, today, HardwareIdentity.TryRead());
             // Without today's run nothing is sent and no offset moves, so the next pass retries.
-            if (run is null || string.IsNullOrEmpty(run.RunId)) return;
+            if (run is null || string.IsNullOrEmpty(run.RunId)) return false;
             if (run.RunId != state.RunId) (state.RunId, state.Position) = (run.RunId, 0);
 
             var newSessions = events.Select(e => e.SessionId)
@@ -101,13 +102,15 @@ public static class Program
             if (!client.RecordSteps(run.RunId, steps))
             {
                 state.Position -= steps.Count;
-                return;
+                return false;
             }
             client.RecordLlmCalls(run.RunId, LlmCalls(events));
         }
 
+        var moved = offsets.Any(kv => state.Offsets.GetValueOrDefault(kv.Key) != kv.Value);
         foreach (var (file, offset) in offsets) state.Offsets[file] = offset;
         client.Heartbeat(slug);
+        return moved;
     }
 
     /// <summary>The complete lines after <paramref name="offset"/> and the offset past the last of
