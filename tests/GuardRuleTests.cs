@@ -102,6 +102,8 @@ public sealed class GuardRuleTests : IDisposable
         Assert.Equal((VerdictAction.Ask, "secrets"), (v.Action, v.Rule));
         Assert.Contains("aws_key, github_token", v.Message);
         Assert.Null(RuleEvaluator.CheckSecrets("AKIAABCDEFGHIJKLMNOP", Config("""{"secret_types":["jwt"]}""")));
+        // Allowed secrets let the prompt through as a clean one: an Allow verdict would be taken as an ask.
+        Assert.Null(RuleEvaluator.CheckSecrets("AKIAABCDEFGHIJKLMNOP", Config("""{"secrets_action":"allow"}""")));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 namespace Alrolio.Tests;
 
 /// <summary>wax-hook as the hosts run it: the built apphost, an event on stdin, each test in its own home.</summary>
+[Collection("machine")]
 public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
 {
     private static readonly string WaxHook = Built.Output("005_AlrolioHook", "wax-hook");
@@ -188,6 +189,7 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
     [Fact]
     public void ExplainPrintsTheEffectiveConfigAndItsSource()
     {
+        File.Delete(Alrolio.NetworkMonitor.Shared.PolicyPaths.MachineEffectiveGuardPath);
         var (code, defaults) = Hook("", null, "--explain");
         Assert.Equal(0, code);
         var d = JsonNode.Parse(defaults)!;

@@ -56,7 +56,9 @@ public sealed class WatcherTests(ControlPlane cp) : IClassFixture<ControlPlane>
         Assert.All(sent, r => Assert.Equal("wax_sk_watcher", (string)r["key"]!));
 
         cp.Clear();
-        Assert.Equal(0, Built.Run(Watcher, [folder, "--once"], home).Code);
+        // The same folder spelled another way: its lines were sent already.
+        var respelled = Path.Combine(folder, "..", Path.GetFileName(folder)) + Path.DirectorySeparatorChar;
+        Assert.Equal(0, Built.Run(Watcher, [respelled, "--once"], home).Code);
         Assert.Equal(["/api/v1/observe/agents/acme-cowork/heartbeat/"], cp.Paths());
     }
 

@@ -32,6 +32,8 @@ public static class Program
             Console.Error.WriteLine("usage: AlrolioCoworkWatcher <audit folder> [--dry-run] [--once]");
             return 2;
         }
+        // Offsets are keyed by file path, so one folder spelled two ways must give the same keys.
+        folder = Path.GetFullPath(folder);
 
         var (apiKey, apiUrl) = AlrolioConfig.ResolveConnectCredentials();
         if ((string.IsNullOrEmpty(apiKey) || string.IsNullOrEmpty(apiUrl)) && !dryRun)

@@ -295,9 +295,52 @@ public static class HookRegistration
         return wired.Equals(profile, StringComparison.OrdinalIgnoreCase);
     }
 
-    // The user name is the home folder's last segment.
-    private static IEnumerable<(string User, string Home)> EnumerateProfiles() =>
-        UserProfiles.Enumerate().Select(home => (Path.GetFileName(home.TrimEnd('\\')), home));
+    internal static IEnumerable<(string User, string Home)> EnumerateProfiles()
+    {
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        RegistryKey list = null;
+        try
+        {
+            list = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
+        }
+        catch { }
+        // Without the ProfileList key no profiles are reported, and Summarize then reports none
+        // found.
+        if (list == null) yield break;
+
+        using (list)
+        {
+            foreach (var sid in SafeSubKeyNames(list))
+            {
+                // Only SIDs with the S-1-5-21- prefix are kept; other ProfileList entries are
+                // skipped.
+                if (!sid.StartsWith("S-1-5-21-", StringComparison.Ordinal)) continue;
+                string home = null;
+                try
+                {
+                    using var key = list.OpenSubKey(sid);
+                    home = key?.GetValue("ProfileImagePath") as string;
+                }
+                catch { }
+                // The same home path listed under two SIDs is yielded once, compared without case;
+                // the user name is the home folder's last segment.
+                if (!string.IsNullOrWhiteSpace(home) && Directory.Exists(home) && seen.Add(home))
+                    yield return (Path.GetFileName(home.TrimEnd('\\')), home);
+            }
+        }
+    }
+
+    private static string[] SafeSubKeyNames(RegistryKey key)
+    {
+        try
+        {
+            return key.GetSubKeyNames();
+        }
+        catch
+        {
+            return Array.Empty<string>();
+        }
+    }
 
     /// <summary>The hook state of one settings source.</summary>
     public sealed record ProfileState(

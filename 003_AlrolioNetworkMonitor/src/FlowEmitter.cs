@@ -78,8 +78,9 @@ public sealed class FlowEmitter : BackgroundService
                 resp.IsSuccessStatusCode ? null : "HTTP " + (int)resp.StatusCode);
             return (int)resp.StatusCode;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex)
         {
+            // Any failure to send drops the batch; the worker goes on with the next one.
             FlowUploaderActivityLog.Record("POST", url, 0, sw.ElapsedMilliseconds, batch.Count, ex.Message);
             _logger.LogWarning("flows: upload of {Count} failed: {Msg}", batch.Count, ex.Message);
             return 0;

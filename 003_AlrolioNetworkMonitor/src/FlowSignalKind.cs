@@ -7,4 +7,6 @@ public enum FlowSignalKind
     DnsResolved,
     /// <summary>The server name of a QUIC Initial, seen on the wire with no process.</summary>
     QuicSni,
+    /// <summary>The target name of a TLS client handshake, as Schannel logs it for a process.</summary>
+    TlsSni,
 }

@@ -127,8 +127,34 @@ public static class AppScanner
     /// Local user profiles (SID + home directory) from ProfileList.
     /// Local-only (no AD/Entra/Graph).
     /// </summary>
-    private static IReadOnlyList<UserProfile> EnumerateUserProfiles() =>
-        Alrolio.NetworkMonitor.Shared.UserProfiles.EnumerateWithSids().Select(p => new UserProfile(p.Sid, p.Home)).ToList();
+    private static IReadOnlyList<UserProfile> EnumerateUserProfiles()
+    {
+        var profiles = new List<UserProfile>();
+        try
+        {
+            using var profileList = Registry.LocalMachine.OpenSubKey(
+                @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
+            if (profileList is null) return profiles;
+            foreach (var sid in profileList.GetSubKeyNames())
+            {
+                // Only SIDs with this prefix are kept, which excludes the built-in system and
+                // service profiles.
+                if (!sid.StartsWith("S-1-5-21-", StringComparison.Ordinal)) continue;
+                try
+                {
+                    using var k = profileList.OpenSubKey(sid);
+                    var home = k?.GetValue("ProfileImagePath") as string;
+                    // Profiles whose home folder no longer exists are dropped so later probes do
+                    // not walk missing directories.
+                    if (!string.IsNullOrEmpty(home) && Directory.Exists(home))
+                        profiles.Add(new UserProfile(sid, home));
+                }
+                catch { }
+            }
+        }
+        catch { }
+        return profiles;
+    }
 
     private sealed record InstallEntry(string Name, string Path, string Version);
 

@@ -80,9 +80,6 @@ public sealed class CaptureWorker : BackgroundService
     /// <summary>The service runs as SYSTEM; signed-in users must be able to write requests to it.</summary>
     private static NamedPipeServerStream CreatePipe()
     {
-        if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
@@ -101,9 +98,9 @@ public sealed class CaptureWorker : BackgroundService
                 while (await reader.ReadLineAsync(ct) is { } line)
                     await writer.WriteLineAsync((await AnswerAsync(line, ct)).ToJsonString());
             }
-            catch (Exception ex) when (ex is IOException or OperationCanceledException)
+            catch
             {
-                // The client went away.
+                // The client went away, or the service is stopping.
             }
         }
     }
@@ -153,8 +150,9 @@ public sealed class CaptureWorker : BackgroundService
             using var f = File.OpenRead(path);
             hash = Convert.ToHexString(SHA256.HashData(f)).ToLowerInvariant();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex)
         {
+            // The file can't be read: the client gets the reason.
             return new JsonObject { ["ok"] = false, ["error"] = ex.Message };
         }
         var cached = FileVerdictRegistry.Get(hash);

@@ -44,8 +44,9 @@ public sealed class EnrollmentWorker : BackgroundService
                     return;
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex)
             {
+                // Logged and retried: the self-signed CA serves until an enrollment succeeds.
                 log.Error($"enrollment: {ex.GetType().Name}: {ex.Message}");
             }
             if (_state.Ca is null)
