@@ -91,7 +91,7 @@ public sealed class EtwSubscriber : BackgroundService
         }
     }
 
-    /// <summary>The target name of a completed client handshake (the server side has none).</summary>
+    /// <summary>The server a completed client handshake reached, by its target name; a server-side handshake gives none.</summary>
     internal static FlowSignal? TlsSignal(DateTime ts, int pid, string? type, string? targetName)
     {
         if (!string.Equals(type, "client", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(targetName)) return null;
