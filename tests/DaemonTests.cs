@@ -42,6 +42,12 @@ public sealed class DaemonTests(ControlPlane cp) : IClassFixture<ControlPlane>, 
     {
         Directory.CreateDirectory(PolicyPaths.MachinePolicyDir);
         cp.Write("machine-policy.json", """{"block_processes":["zzqbot"]}""");
+        // A policy that can't be written keeps no etag, so the next poll fetches it whole.
+        File.Delete(PolicyPaths.MachinePolicyEtagPath);
+        Directory.CreateDirectory(PolicyPaths.MachinePolicyPath);
+        PollOnce();
+        Directory.Delete(PolicyPaths.MachinePolicyPath);
+        Assert.False(File.Exists(PolicyPaths.MachinePolicyEtagPath));
         PollOnce();
         var written = File.ReadAllText(PolicyPaths.MachinePolicyPath);
         Assert.Contains("\"block_processes\":[\"zzqbot\"]", written);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Alrolio.Hook;
+using Alrolio.NetworkMonitor.Capture;
 using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.Tests;
@@ -40,7 +41,8 @@ public sealed class GuardRuleTests : IDisposable
     [Fact]
     public void WrappersAndFlagSpellingsDoNotDodgeABashRule()
     {
-        foreach (var cmd in new[] { "rm -rf build", "sudo rm -rf build", "env X=1 rm --recursive --force build", "bash -c 'rm -rf build'", "X=rm; $X -rf b" })
+        foreach (var cmd in new[] { "rm -rf build", "sudo rm -rf build", "env X=1 rm --recursive --force build", "bash -c 'rm -rf build'", "X=rm; $X -rf b",
+                     "sleep 1 & rm -rf build", "echo $(echo $(rm -rf build))", "cat <<< hi\\nrm -rf build", "echo $((1<<2))\\nrm -rf build" })
             Assert.Equal(("no-rm-rf", VerdictAction.Deny), (Check(Rules, "Bash", $$"""{"command":"{{cmd}}"}""").Rule, Check(Rules, "Bash", $$"""{"command":"{{cmd}}"}""").Action));
         Assert.Equal(Verdict.Allow, Check(Rules, "Bash", """{"command":"rm build.log"}"""));
     }
@@ -76,6 +78,15 @@ public sealed class GuardRuleTests : IDisposable
     }
 
     [Fact]
+    public void ShellWritesAreFoundPastHereStringsQuotedSeparatorsAndCombinedFlags()
+    {
+        Assert.Contains(("b.txt", true), ShellPaths.Extract("cat <<< hi\ncp a.txt b.txt"));
+        Assert.Contains(("f.txt", true), ShellPaths.Extract("sed -i 's/a/b/;s/c/d/' f.txt"));
+        Assert.Contains(("f.txt", true), ShellPaths.Extract("perl -pi -e 's/a/b/' f.txt"));
+        Assert.Contains(("f.txt", true), ShellPaths.Extract("sed -Ei 's/a+/b/' f.txt"));
+    }
+
+    [Fact]
     public void WebFetchUrlsAndMissingInputsAreJudgedByTheirOwnRules()
     {
         Assert.Equal(VerdictAction.Deny, Check(Rules, "WebFetch", """{"url":"https://pastebin.com/raw/x"}""").Action);
@@ -104,6 +115,16 @@ public sealed class GuardRuleTests : IDisposable
         Assert.Null(RuleEvaluator.CheckSecrets("AKIAABCDEFGHIJKLMNOP", Config("""{"secret_types":["jwt"]}""")));
         // Allowed secrets let the prompt through as a clean one: an Allow verdict would be taken as an ask.
         Assert.Null(RuleEvaluator.CheckSecrets("AKIAABCDEFGHIJKLMNOP", Config("""{"secrets_action":"allow"}""")));
+        // An operator pattern that runs out of time is passed over; the builtins still find the key.
+        Dlp.ApplyOverrides(JsonDocument.Parse("""{"browser_dlp_patterns":[{"type":"slow","pattern":"(a+)+b"}]}""").RootElement);
+        try
+        {
+            Assert.NotNull(RuleEvaluator.CheckSecrets(new string('a', 40) + " AKIAABCDEFGHIJKLMNOP", Rules));
+        }
+        finally
+        {
+            Dlp.ApplyOverrides((JsonElement?)null);
+        }
     }
 
     [Fact]

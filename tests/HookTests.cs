@@ -48,8 +48,11 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
     public void ADailySessionRecordsItsToolsAndEachTranscriptCallOnce()
     {
         cp.Clear();
-        Assert.Equal("{\"continue\":true}", Hook(Event("SessionStart", ",\"source\":\"startup\"")).Out);
-        Assert.Equal("acme-claude", (string)Sent("/runs/daily/").Single()["body"]!["agent_slug"]!);
+        // A device whose culture counts years in another calendar still asks for today's run.
+        var thai = new Dictionary<string, string>(Env()) { ["LC_ALL"] = "th_TH.UTF-8" };
+        Assert.Equal("{\"continue\":true}", Hook(Event("SessionStart", ",\"source\":\"startup\""), thai).Out);
+        var daily = Sent("/runs/daily/").Single()["body"]!;
+        Assert.Equal(("acme-claude", DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)), ((string)daily["agent_slug"]!, (string)daily["date"]!));
 
         Hook(Event("PostToolUse", ",\"tool_name\":\"Read\",\"tool_input\":{\"file_path\":\"a.txt\"},\"tool_response\":{\"content\":\"x\"}"));
         Assert.Contains(Sent("/steps/"), r => (string)r["body"]!["steps"]![0]!["step_name"]! == "hook:tool_use:Read");
@@ -64,6 +67,8 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
         Assert.Superset(new HashSet<string> { "hook:tool_failure", "hook:subagent_start", "hook:subagent_stop", "hook:teammate_idle", "hook:notification" }, names.ToHashSet());
         Assert.Equal(["Read", "Bash", "subagent:explore", "teammate_idle"], Sent("/spans/").Select(r => (string)r["body"]!["spans"]![0]!["name"]!));
 
+        // Each turn costs 0.00045: the cap is passed by the day's second turn, not by either alone.
+        cp.Write("policy-check.json", """{"rules":[{"workflow_name":"claude-code:stop","action":"allow","metadata":{"cost_cap":0.0006}}]}""");
         var transcript = Transcript("msg_1");
         var stop = Event("Stop", $",\"transcript_path\":\"{transcript}\"");
         Hook(stop);
@@ -75,6 +80,7 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
         // The daily run is shared by the day's sessions, so a Stop never completes it.
         Assert.Empty(Sent("/complete/"));
         Assert.Equal(3, Sent("/steps/").Count(r => (string)r["body"]!["steps"]![0]!["step_name"]! == "hook:stop"));
+        Assert.Single(Sent("/steps/"), r => (string)r["body"]!["steps"]![0]!["step_name"]! == "hook:guard_decision:post_run_overage");
     }
 
     [Fact]
@@ -90,6 +96,17 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
         cp.Clear();
         Hook(Event("SessionEnd"), Env(slug: null));
         Assert.Empty(cp.Requests());
+
+        // Past midnight a session of its own moves to the day's shared run, which its Stop leaves open.
+        Hook(Event("SessionStart", session: "s2"), Env(slug: null));
+        var saved = Directory.GetFiles(_home, "s2.json", SearchOption.AllDirectories).Single();
+        var state = JsonNode.Parse(File.ReadAllText(saved))!;
+        state["started_at"] = "2000-01-01T00:00:00Z";
+        File.WriteAllText(saved, state.ToJsonString());
+        cp.Clear();
+        Hook(Event("Stop", session: "s2"));
+        Assert.Single(Sent("/runs/daily/"));
+        Assert.Empty(Sent("/complete/"));
     }
 
     [Fact]
@@ -231,6 +248,15 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
             Assert.Equal((0, "{\"uninstalled\":true}"), Hook("", env, "--uninstall-" + host));
             Assert.False(File.Exists(path) && File.ReadAllText(path).Contains(ours), host);
         }
+        // A config that doesn't parse may hold the user's own settings, so it is left as it is.
+        foreach (var host in new[] { "gemini", "windsurf" })
+        {
+            var path = Path.Combine(_home, files[host].File);
+            File.WriteAllText(path, "{\"hooks\": {");
+            Assert.Equal("{\"installed\":false}", Hook("", env, "--install-" + host).Out);
+            Assert.Equal("{\"uninstalled\":false}", Hook("", env, "--uninstall-" + host).Out);
+            Assert.Equal("{\"hooks\": {", File.ReadAllText(path));
+        }
     }
 
     [Fact]
@@ -240,15 +266,22 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
         // Gemini's and opencode's managed files aren't re-rooted by the prefix.
         var unrooted = new[] { Alrolio.Hook.GeminiAdapter.ManagedSettingsPath, Alrolio.Hook.OpencodeAdapter.ManagedConfigPath }
             .Where(f => !File.Exists(f)).ToList();
+        // Another tool's entries of other shapes stay through an install and uninstall.
+        var cursor = Path.Combine(_home, "machine", "usr", "share", "Cursor", "hooks.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(cursor)!);
+        File.WriteAllText(cursor, """{"hooks":{"stop":[{"command":["audit"]},"audit"]}}""");
         foreach (var host in new[] { "gemini", "opencode", "codex", "cursor", "cowork", "windsurf", "claude-code", "copilot" })
         {
             Assert.Equal((0, $$"""{"managed":"{{host}}","ok":true}"""), Hook("", env, "--install-managed", host));
+            // Windsurf shows as installed from either of its two files.
+            if (host == "windsurf") File.Delete(Path.Combine(_home, "machine", "usr", "share", "Windsurf", "hooks.json"));
             if (host is not ("gemini" or "opencode" or "codex"))
                 Assert.Equal($$"""{"managed":"{{host}}","installed":true}""", Hook("", env, "--managed-state", host).Out);
             Assert.Equal((0, $$"""{"managed":"{{host}}","ok":true}"""), Hook("", env, "--uninstall-managed", host));
             Assert.Equal($$"""{"managed":"{{host}}","installed":false}""", Hook("", env, "--managed-state", host).Out);
         }
         Assert.Equal(1, Hook("", env, "--install-managed", "nosuchhost").Code);
+        Assert.Equal("""{"stop":[{"command":["audit"]},"audit"]}""", JsonNode.Parse(File.ReadAllText(cursor))!["hooks"]!.ToJsonString());
         foreach (var f in unrooted)
         {
             File.Delete(f);

@@ -105,8 +105,10 @@ public sealed class MonitorTests(ControlPlane cp) : IClassFixture<ControlPlane>,
         {
             File.WriteAllText(PolicyPaths.MachinePolicyPath, """{"block_processes":[" evilbot ","",5]}""");
             Assert.Equal(["evilbot", "zzq"], WfpBlocker.GetBlockedProcessPatterns());
-            // A broken policy file still blocks the quarantined processes.
+            // A broken policy file, or one that blocks no process, still blocks the quarantined ones.
             File.WriteAllText(PolicyPaths.MachinePolicyPath, "{not json");
+            Assert.Equal(["zzq", "EVILBOT"], WfpBlocker.GetBlockedProcessPatterns());
+            File.WriteAllText(PolicyPaths.MachinePolicyPath, """{"block_domains":["bad.example"]}""");
             Assert.Equal(["zzq", "EVILBOT"], WfpBlocker.GetBlockedProcessPatterns());
         }
         finally
@@ -192,6 +194,12 @@ public sealed class MonitorTests(ControlPlane cp) : IClassFixture<ControlPlane>,
         var first = await Ask(scan);
         Assert.Equal(("flagged", "aws_key", false), ((string)first["verdict"]!, (string)first["types"]![0]!, (bool)first["cached"]!));
         Assert.True((bool)(await Ask(scan))["cached"]!);
+        // A workbook's shared strings are separate values, so a key in one is found whole.
+        var book = Path.ChangeExtension(doc, ".xlsx");
+        using (var zip = System.IO.Compression.ZipFile.Open(book, System.IO.Compression.ZipArchiveMode.Create))
+        using (var part = new StreamWriter(zip.CreateEntry("xl/sharedStrings.xml").Open()))
+            part.Write("<sst><si><t>deploy key</t></si><si><t>AKIAABCDEFGHIJKLMNOP</t></si></sst>");
+        Assert.Equal("flagged", (string)(await Ask($$"""{"type":"scan","path":"{{book}}","types":["aws_key"]}"""))["verdict"]!);
         Assert.False((bool)(await Ask($$"""{"type":"scan","path":"{{doc}}.missing"}"""))["ok"]!);
         Assert.False((bool)(await Ask("""{"type":"other"}"""))["ok"]!);
     }
@@ -235,7 +243,7 @@ public sealed class MonitorTests(ControlPlane cp) : IClassFixture<ControlPlane>,
         File.WriteAllText(Path.Combine(profile, ".cursor", "mcp.json"),
             """{"mcpServers":{"fs":{"command":"npx","args":["-y","server-fs"],"env":{"TOKEN":"secret"}},"remote":{"url":"https://mcp.example.com"}}}""");
         Directory.CreateDirectory(Path.Combine(profile, ".codex"));
-        File.WriteAllText(Path.Combine(profile, ".codex", "config.toml"), "[mcp_servers.playwright]\ncommand = \"npx\"\nargs = [\"@playwright/mcp@latest\"]\n");
+        File.WriteAllText(Path.Combine(profile, ".codex", "config.toml"), "[mcp_servers.playwright]\ncommand = \"npx\"\nargs = [\"@playwright/mcp@latest\"]\n[mcp_servers.playwright.env]\nDEBUG = \"1\"\n");
         cp.Clear();
 
         var log = new ConsoleLog("test");

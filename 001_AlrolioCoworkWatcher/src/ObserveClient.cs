@@ -176,7 +176,7 @@ public sealed class ObserveClient
             Console.WriteLine($"[DRY] POST {path}\n      {JsonSerializer.Serialize(body)}");
             // Plausible test result for chain exercise.
             var fake = "{\"run_id\":\"dryrun\",\"workflow_id\":\"dryrun-wf\",\"started_at\":\"\",\"date\":\""
-                       + DateTime.UtcNow.ToString("yyyy-MM-dd") + "\",\"created\":true}";
+                       + DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "\",\"created\":true}";
             // Clone detaches the element from the JsonDocument, which is never disposed here.
             return JsonDocument.Parse(fake).RootElement.Clone();
         }
@@ -214,7 +214,8 @@ public sealed class ObserveClient
             // An empty 2xx body is treated as an empty object, so JStr and JBool yield "" and
             // false.
             if (respStream.Length == 0) return JsonDocument.Parse("{}").RootElement;
-            return JsonDocument.Parse(respStream.ToArray()).RootElement;
+            // A reply that isn't JSON is already logged with its real status, not again as a failure.
+            try { return JsonDocument.Parse(respStream.ToArray()).RootElement; } catch { return null; }
         }
         catch (Exception e)
         {

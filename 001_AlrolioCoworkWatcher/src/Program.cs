@@ -90,7 +90,7 @@ public static class Program
 
         if (events.Count > 0)
         {
-            var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+            var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             var run = client.StartDailyRun(slug, AgentType, today, HardwareIdentity.TryRead());
             // Without today's run nothing is sent and no offset moves, so the next pass retries.
             if (run is null || string.IsNullOrEmpty(run.RunId)) return false;

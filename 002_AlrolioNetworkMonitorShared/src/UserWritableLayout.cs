@@ -303,6 +303,9 @@ public static class UserWritableLayout
 
     private static void GrantUsersModify(string dir)
     {
+        // A link a user planted in its place would carry the grant to the link's target.
+        if (new DirectoryInfo(dir).Attributes.HasFlag(FileAttributes.ReparsePoint))
+            throw new IOException(dir + " is a reparse point");
         var sec = new DirectorySecurity();
         // Protected with inheritance not preserved: the dir's ACL becomes exactly these three
         // rules, so a locked parent cannot take write away from it.
@@ -320,6 +323,8 @@ public static class UserWritableLayout
     private static void GrantUsersModifyFile(string path)
     {
         // File form of the same grant; no inheritance flags because files have no children.
+        if (new FileInfo(path).Attributes.HasFlag(FileAttributes.ReparsePoint))
+            throw new IOException(path + " is a reparse point");
         var sec = new FileSecurity();
         sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
         sec.AddAccessRule(new FileSystemAccessRule(System_, FileSystemRights.FullControl, AccessControlType.Allow));

@@ -221,7 +221,8 @@ public sealed class WfpBlocker : BackgroundService
     {
         if (!OpenEngine())
         {
-            // Can't install filters; idle until cancellation.
+            // Can't install filters; release a half-opened engine and idle until cancellation.
+            CloseEngine();
             await Task.Delay(Timeout.InfiniteTimeSpan, stoppingToken);
             return;
         }
@@ -417,13 +418,13 @@ public sealed class WfpBlocker : BackgroundService
     internal static List<string> GetBlockedProcessPatterns()
     {
         var path = PolicyPaths.MachinePolicyPath;
-        if (!File.Exists(path)) return new List<string>();
+        if (!File.Exists(path)) return Union(new List<string>());
         try
         {
             using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(path));
             if (!doc.RootElement.TryGetProperty("block_processes", out var arr) ||
                 arr.ValueKind != System.Text.Json.JsonValueKind.Array)
-                return new List<string>();
+                return Union(new List<string>());
             var list = new List<string>(arr.GetArrayLength());
             foreach (var item in arr.EnumerateArray())
             {
@@ -434,9 +435,9 @@ public sealed class WfpBlocker : BackgroundService
                     if (!string.IsNullOrWhiteSpace(s)) list.Add(s.Trim());
                 }
             }
-            // Quarantine names are merged even when the file has no usable array or fails to parse
-            // (catch below). This keeps quarantined processes blocked through a broken policy
-            // file.
+            // Quarantine names are merged even when the file is missing, has no usable array or
+            // fails to parse (catch below). This keeps quarantined processes blocked through a
+            // broken policy file.
             return Union(list);
         }
         catch { return Union(new List<string>()); }

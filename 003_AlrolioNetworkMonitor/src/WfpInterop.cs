@@ -19,9 +19,9 @@ internal static class WfpInterop
     /// the FWP_E_* codes below are compared after casting the result to int.
     /// </summary>
     public const int ERROR_SUCCESS = 0;
-    public const int FWP_E_FILTER_NOT_FOUND = unchecked((int)0x80320005);
-    public const int FWP_E_PROVIDER_NOT_FOUND = unchecked((int)0x80320001);
-    public const int FWP_E_SUBLAYER_NOT_FOUND = unchecked((int)0x80320003);
+    public const int FWP_E_FILTER_NOT_FOUND = unchecked((int)0x80320003);
+    public const int FWP_E_PROVIDER_NOT_FOUND = unchecked((int)0x80320005);
+    public const int FWP_E_SUBLAYER_NOT_FOUND = unchecked((int)0x80320007);
     /// <summary>
     /// Passed to FwpmEngineOpen0 as the authentication service for a local session.
     /// </summary>

@@ -224,11 +224,12 @@ public sealed class PolicyDaemonWorker : BackgroundService
         }
 
         // The policy file is written before the etag, so a failed etag save only costs one extra
-        // full download later.
+        // full download later; a failed policy write keeps the old etag, so the next poll
+        // downloads the policy again.
         using (doc)
         {
             // Atomic write to MachinePolicyPath.
-            AtomicWrite(PolicyPaths.MachinePolicyPath, data);
+            if (!AtomicWrite(PolicyPaths.MachinePolicyPath, data)) return;
             _logger.LogInformation("policy updated ({Bytes} bytes) → {Path}", data.Length, PolicyPaths.MachinePolicyPath);
 
             // Persist ETag if the body advertises one. /connect/guard-config/
@@ -301,8 +302,8 @@ public sealed class PolicyDaemonWorker : BackgroundService
                     // so the log stays readable.
                     if (ContentDiffers(PolicyPaths.MachineEffectiveGuardPath, body))
                     {
-                        AtomicWrite(PolicyPaths.MachineEffectiveGuardPath, body);
-                        _logger.LogInformation("effective config updated ({Bytes} bytes) → {Path}", body.Length, PolicyPaths.MachineEffectiveGuardPath);
+                        if (AtomicWrite(PolicyPaths.MachineEffectiveGuardPath, body))
+                            _logger.LogInformation("effective config updated ({Bytes} bytes) → {Path}", body.Length, PolicyPaths.MachineEffectiveGuardPath);
                     }
                     // Managed browser grant, applied from the effective bundle.
                     try
@@ -461,10 +462,12 @@ public sealed class PolicyDaemonWorker : BackgroundService
             // appears under the service account.
             using var p = System.Diagnostics.Process.Start(psi);
             if (p == null) return;
-            // On timeout the whole tree is killed and nothing is logged; stdout is read only after
-            // exit.
+            // Both pipes are drained while the hook runs, so a long output can't fill one and
+            // stall it. On timeout the whole tree is killed and nothing is logged.
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(30_000)) { try { p.Kill(entireProcessTree: true); } catch { } return; }
-            var txt = p.StandardOutput.ReadToEnd().Trim();
+            var txt = stdout.Result.Trim();
             _logger.LogInformation(
                 "managed hook registration: {Args} -> exit {Code} {Out}",
                 args, p.ExitCode, txt);
@@ -490,7 +493,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
         catch { return true; }
     }
 
-    private void AtomicWrite(string path, byte[] data)
+    private bool AtomicWrite(string path, byte[] data)
     {
         // Protected write through PolicyDirSecurity; its messages are logged
         // as warnings.
@@ -498,7 +501,9 @@ public sealed class PolicyDaemonWorker : BackgroundService
                 m => _logger.LogWarning("{Msg}", m)))
         {
             _logger.LogWarning("atomic write to {Path} failed", path);
+            return false;
         }
+        return true;
     }
 
     private string? LoadEtag()

@@ -169,7 +169,7 @@ internal static class AntigravityAdapter
         {
             ["session_id"] = session,
             ["cwd"] = cwd,
-            ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
         };
         var tp = Str(d, "transcriptPath");
         if (tp.Length > 0) o["transcript_path"] = tp;

@@ -161,7 +161,7 @@ public static class CopilotAdapter
         }
 
         var bytes = JsonSerializer.SerializeToUtf8Bytes(synthetic);
-        var sd = JsonDocument.Parse(bytes);
+        using var sd = JsonDocument.Parse(bytes);
         // hook_event_name is set in every switch branch, so the cast and null-forgiving read
         // cannot fail.
         return ((string)synthetic["hook_event_name"]!, sd.RootElement.Clone());

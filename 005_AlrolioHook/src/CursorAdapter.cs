@@ -195,7 +195,7 @@ public static class CursorAdapter
         // Round-tripping through text turns the mixed dictionary into a JsonElement; Clone lets
         // the element outlive the document.
         var revJson = JsonSerializer.Serialize(output);
-        var root_doc = System.Text.Json.JsonDocument.Parse(revJson);
+        using var root_doc = System.Text.Json.JsonDocument.Parse(revJson);
         return ((string)output["hook_event_name"]!, root_doc.RootElement.Clone());
     }
 

@@ -597,9 +597,10 @@ public static class EventRouter
 
     private static HookOutcome HandlePostToolUseFailure(JsonElement data, ObserveClient client)
     {
-        // Unlike the pre and post handlers this takes no session lock, so a concurrent hook can
-        // overwrite its SpanCount change.
-        var state = LoadStateFresh(JsonGetString(data, "session_id", ""), data, client);
+        var sessionId = JsonGetString(data, "session_id", "");
+        // Serialize against concurrent hooks for the same session, as the pre and post handlers do.
+        using var stateLock = SessionStore.AcquireLock(sessionId);
+        var state = LoadStateFresh(sessionId, data, client);
         if (state == null || string.IsNullOrEmpty(state.RunId))
             return HookOutcome.Allow();
 
@@ -863,9 +864,8 @@ public static class EventRouter
             stopData["total_cost"] = Math.Round(transcriptSummary.TotalCost * 1e6) / 1e6;
             stopData["total_turns"] = transcriptSummary.TotalTurns;
             stopData["models_used"] = transcriptSummary.ModelsUsed;
-            // Adds this hook's own span count to the transcript's tool uses, so both sources are
-            // summed and may overlap.
-            stopData["tool_uses"] = transcriptSummary.ToolUses + state.SpanCount;
+            // The transcript's own tool uses; SpanCount counts every hook step, tools or not.
+            stopData["tool_uses"] = transcriptSummary.ToolUses;
         }
         if (state.IsCowork)
         {
@@ -913,7 +913,10 @@ public static class EventRouter
         if (state.CostOverageEmitted)
             return;
 
-        var totalCost = transcriptSummary.TotalCost;
+        // Each Stop parses only what the transcript gained since the last one, so the cap is held
+        // against the session's running total.
+        state.TotalCost += transcriptSummary.TotalCost;
+        var totalCost = state.TotalCost;
         if (totalCost <= 0)
             return;
 
@@ -926,9 +929,9 @@ public static class EventRouter
         {
             if (policyResult.Metadata.TryGetProperty("cost_cap", out var capEl))
             {
-                // The cap may arrive as a string or number; string parsing uses the current
-                // culture, and a missing or non-positive cap disables the check.
-                if (capEl.ValueKind == JsonValueKind.String && double.TryParse(capEl.GetString(), out var capVal))
+                // The cap may arrive as a string or number; a string is read as a dot-decimal
+                // number, and a missing or non-positive cap disables the check.
+                if (capEl.ValueKind == JsonValueKind.String && double.TryParse(capEl.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var capVal))
                     cap = capVal;
                 else if (capEl.ValueKind == JsonValueKind.Number && capEl.TryGetDouble(out var numVal))
                     cap = numVal;
@@ -1108,7 +1111,7 @@ public static class EventRouter
     private static void RefreshDailyRunIfStale(SessionState state, ObserveClient client)
     {
         if (string.IsNullOrEmpty(state.RunId)) return;
-        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // Compares the UTC date in the first ten characters of StartedAt; a short or empty value
         // counts as stale and forces a daily-run lookup.
         var stateDay = state.StartedAt.Length >= 10 ? state.StartedAt[..10] : "";
@@ -1144,6 +1147,8 @@ public static class EventRouter
 
         state.RunId = dr.RunId;
         state.WorkflowId = dr.WorkflowId;
+        // Today's run is the shared daily one, which a Stop must leave open.
+        state.IsDailySession = true;
         state.StartedAt = string.IsNullOrEmpty(dr.StartedAt) ? NowIso() : dr.StartedAt;
         SessionStore.Save(state);
     }
@@ -1376,7 +1381,7 @@ public static class EventRouter
     /// Six fractional digits with a literal Z, which the date slice in RefreshDailyRunIfStale and
     /// MillisSince both rely on.
     /// </summary>
-    private static string NowIso() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+    private static string NowIso() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ", CultureInfo.InvariantCulture);
 
     /// <summary>Key pairing a PreToolUse with its PostToolUse: the tool_use_id, else the tool name.</summary>
     internal static string ToolUseKey(JsonElement data)

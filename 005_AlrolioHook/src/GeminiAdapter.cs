@@ -273,8 +273,11 @@ internal static class GeminiAdapter
         var file = path ?? UserSettingsPath;
         try
         {
-            // A missing or unparseable settings file starts from an empty object.
-            var root = ReadSettings(file) ?? new JsonObject();
+            // A missing settings file starts from an empty object; an unparseable one is left
+            // untouched, as Uninstall leaves it.
+            var root = ReadSettings(file);
+            if (root == null && File.Exists(file)) return false;
+            root ??= new JsonObject();
             var hooks = root["hooks"] as JsonObject ?? new JsonObject();
             // Entries recognised as ours are removed first, so each install appends exactly one
             // fresh group per spec.

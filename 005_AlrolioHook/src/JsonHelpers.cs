@@ -29,8 +29,8 @@ internal static class JsonHelpers
     {
         if (e.ValueKind != JsonValueKind.Object) return null;
         if (!e.TryGetProperty(name, out var v)) return null;
-        // Re-parsing the raw text with Clone gives a standalone element that no longer depends on
-        // the source document's lifetime.
-        return System.Text.Json.JsonDocument.Parse(v.GetRawText()).RootElement.Clone();
+        // Clone gives a standalone element that no longer depends on the source document's
+        // lifetime.
+        return v.Clone();
     }
 }

@@ -75,27 +75,27 @@ internal static class ManagedHooks
             return false;
         }
 
-        // The files an installed app wrote. All of them must still carry the marker: uninstall
-        // leaves a legacy (no-marker) blob behind as legacy-removal, so an app whose two files
-        // differ in freshness is not installed at all.
+        // The files an installed app wrote. Any one of them that still carries the marker shows
+        // the app as installed, as Windsurf reads from either of its two; a legacy (no-marker)
+        // blob counts for nothing.
         foreach (var f in files)
         {
             try
             {
                 // The marker match is a plain substring search over the whole file text,
                 // case-insensitive, not a parse of the hook entries.
-                if (!File.Exists(f) ||
-                    !File.ReadAllText(f).Contains(Marker, StringComparison.OrdinalIgnoreCase))
+                if (File.Exists(f) &&
+                    File.ReadAllText(f).Contains(Marker, StringComparison.OrdinalIgnoreCase))
                 {
-                    return false;
+                    return true;
                 }
             }
             catch
             {
-                return false;
+                // an unreadable file shows nothing; the next one may
             }
         }
-        return true;
+        return false;
     }
 
     /// <summary>The command the hook registers: [--app n --profile p (cursor/windsurf/copilot) --sessions-dir d --session-end-wait-ms m &lt;event&gt;], stdin is the event JSON.</summary>
@@ -172,9 +172,11 @@ internal static class ManagedHooks
     static bool InstallCursor(string binaryPath)
     {
         var cmd = Command(binaryPath, "--app cursor --profile cursor");
-        // An unparseable file reads as null and is replaced by a fresh object here, so its
-        // previous content is lost on write.
-        var doc = ReadJson(CursorFile) ?? new JsonObject();
+        // An unparseable file reads as null and is left as it is, since it may hold other tools'
+        // hooks; a missing one starts from a fresh object.
+        var doc = ReadJson(CursorFile);
+        if (doc == null && File.Exists(CursorFile)) return false;
+        doc ??= new JsonObject();
         doc["version"] = 1;
         // Our previous entries are removed before appending, so repeated installs never duplicate
         // the command.
@@ -220,7 +222,10 @@ internal static class ManagedHooks
         var ok = true;
         foreach (var file in new[] { DevinFile, WindsurfLegacyFile })
         {
-            var doc = ReadJson(file) ?? new JsonObject();
+            var doc = ReadJson(file);
+            // An unparseable file may hold other tools' hooks, so it is left as it is.
+            if (doc == null && File.Exists(file)) { ok = false; continue; }
+            doc ??= new JsonObject();
             // Both "command" and "powershell" keys are checked because each entry written below
             // carries the command in both.
             var hooks = StripOurs(doc["hooks"] as JsonObject ?? new JsonObject(), "command", "powershell");
@@ -342,9 +347,10 @@ internal static class ManagedHooks
             foreach (var entry in arr)
             {
                 // An entry counts as ours if any listed key holds a string containing the marker;
-                // a non-string value there makes GetValue throw, which callers catch as failure.
+                // another tool's entry of another shape is kept as it is.
                 var isOurs = commandKeys.Any(k =>
-                    (entry?[k]?.GetValue<string?>() ?? "").Contains(Marker, StringComparison.OrdinalIgnoreCase));
+                    entry is JsonObject o && o[k] is JsonValue v && v.TryGetValue<string>(out var s)
+                    && s.Contains(Marker, StringComparison.OrdinalIgnoreCase));
                 if (!isOurs && entry is not null)
                 {
                     kept.Add(entry.DeepClone());

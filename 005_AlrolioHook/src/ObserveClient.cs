@@ -119,7 +119,7 @@ public sealed class ObserveClient
             ["agent_slug"] = agentSlug,
             ["agent_type"] = agentType,
             ["date"] = string.IsNullOrEmpty(date)
-                ? DateTime.Now.ToString("yyyy-MM-dd")
+                ? DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
                 : date,
         };
         // Foundation 4/4a: this device's OWN where — set only from the device's own

@@ -26,6 +26,8 @@ public sealed class SessionState
     [JsonPropertyName("pending_subagent_spans")] public Dictionary<string, System.Text.Json.JsonElement> PendingSubagentSpans { get; set; } = new();
     [JsonPropertyName("modified_files")] public List<string> ModifiedFiles { get; set; } = new();
     [JsonPropertyName("cost_overage_emitted")] public bool CostOverageEmitted { get; set; }
+    /// <summary>The cost of every transcript slice a Stop has read, held against the cost cap.</summary>
+    [JsonPropertyName("total_cost")] public double TotalCost { get; set; }
     /// <summary>
     /// The guard counters are plain ints. Callers increment them inside the session lock, or
     /// parallel hooks would lose updates.

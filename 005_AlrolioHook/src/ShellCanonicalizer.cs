@@ -50,9 +50,10 @@ public static class ShellCanonicalizer
 
     /// <summary>
     /// Captures only the word after &lt;&lt;, &lt;&lt;- or a quoted form. The body then runs until
-    /// a line whose trimmed text equals that word.
+    /// a line whose trimmed text equals that word. A here-string (&lt;&lt;&lt;) and a shift inside
+    /// (( )) open no body.
     /// </summary>
-    private static readonly Regex HeredocIntroRe = new(@"<<-?\s*['""]?(\w+)['""]?", RegexOptions.Compiled);
+    private static readonly Regex HeredocIntroRe = new(@"(?<!\(\([^)]*)(?<!<)<<(?!<)-?\s*['""]?(\w+)['""]?", RegexOptions.Compiled);
 
     /// <summary>
     /// Needs two or more letters, so "-r" is left alone and "-rf" splits to "-r -f".
@@ -192,12 +193,15 @@ public static class ShellCanonicalizer
     public static string? PureSubstitutionValue(string content)
     {
         // Quotes inside the body are folded by the tokenizer, so $(echo "rm") resolves to rm.
+        // A nested substitution runs a command of its own, so it is never pure.
+        if (content.Contains("$(") || content.Contains('`'))
+            return null;
         var toks = TokenizeWithEscapes(content.Trim());
         if (toks.Count == 0)
             return null;
         var head = toks[0];
-        // Any echo argument list counts as pure, including one holding $VAR, which is kept as
-        // literal text.
+        // Any other echo argument list counts as pure, including one holding $VAR, which is kept
+        // as literal text.
         if (head == "echo")
             return string.Join(" ", toks.Skip(1).Where(t => t != "-n" && t != "-e" && t != "-E"));
         if (head == "which" && toks.Count == 2)
@@ -406,8 +410,9 @@ public static class ShellCanonicalizer
     }
 
     /// <summary>
-    /// Splits on newline, ';', '&amp;&amp;', '||' and '|', ignoring quotes. A ';' inside quotes
-    /// therefore also splits. A single '&amp;' is not a separator.
+    /// Splits on newline, ';', '&amp;&amp;', '||', '|' and a background '&amp;', ignoring quotes. A ';'
+    /// inside quotes therefore also splits. The '&amp;' of a redirection (2&gt;&amp;1, &amp;&gt;f) is not a
+    /// separator.
     /// </summary>
     public static List<string> Segments(string command)
     {
@@ -433,7 +438,7 @@ public static class ShellCanonicalizer
                 i += 2;
                 continue;
             }
-            if (ch == '|')
+            if (ch == '|' || (ch == '&' && nxt != '>' && (i == 0 || command[i - 1] is not ('>' or '<'))))
             {
                 segs.Add(cur.ToString());
                 cur.Clear();

@@ -49,13 +49,14 @@ public static class ShellPaths
     };
 
     // Redirection operators (output = write).
-    private static readonly string[] RedirectOps = { ">>", "2>>", "&>>", "2>", "&>", "1>", ">|", ">" };
+    private static readonly string[] RedirectOps = { ">>", "1>>", "2>>", "&>>", "2>", "&>", "1>", ">|", ">" };
 
     // Heredoc opener on a shell-command line: `cat > FILE <<'EOF'` (or unquoted/<<-).
     // The body after it is literal text, not commands. It must not be
-    // tokenized, or body words masquerade as paths.
+    // tokenized, or body words masquerade as paths. A here-string (<<<) and a
+    // shift inside (( )) open no body.
     private static readonly Regex HeredocStart =
-        new(@"<<-?\s*(['""]?)([A-Za-z_][A-Za-z0-9_]*)\1", RegexOptions.Compiled);
+        new(@"(?<!\(\([^)]*)(?<!<)<<(?!<)-?\s*(['""]?)([A-Za-z_][A-Za-z0-9_]*)\1", RegexOptions.Compiled);
 
     /// <summary>Drop heredoc bodies, keeping the command-carrying lines
     /// (`cat > F <<EOF`, `EOF; next-cmd`). No opener → returned unchanged.</summary>
@@ -182,9 +183,9 @@ public static class ShellPaths
         if (head.Equals("sed", StringComparison.OrdinalIgnoreCase)
             || head.Equals("perl", StringComparison.OrdinalIgnoreCase))
         {
-            // Covers "-i" and forms with a suffix like "-i.bak". Without it, sed/perl only read
-            // their file operands.
-            bool inPlace = args.Any(a => a == "-i" || a.StartsWith("-i", StringComparison.Ordinal));
+            // Covers "-i", forms with a suffix like "-i.bak" and -i after other flags, as in "-pi"
+            // or "-Ei". Without it, sed/perl only read their file operands.
+            bool inPlace = args.Any(a => Regex.IsMatch(a, "^-[nEpalrsuzw]*i"));
             // The script (first non-flag operand) is never a path.
             foreach (var raw in args.Where(a => !a.StartsWith('-')).Skip(1))
                 add(raw, inPlace);
@@ -214,32 +215,37 @@ public static class ShellPaths
 
     // ── internals ──
 
-    /// <summary>The command segments (split on newlines and <c>; &amp;&amp; || |</c>).</summary>
+    /// <summary>The command segments (split on newlines and <c>; &amp;&amp; || | &amp;</c> outside quotes).</summary>
     public static List<string> CommandSegments(string command) => Segments(command);
 
     private static List<string> Segments(string command)
     {
         var outp = new List<string>();
         var cur = new System.Text.StringBuilder();
+        char quote = '\0';
         for (int i = 0; i < command.Length; i++)
         {
             char c = command[i];
             char n = i + 1 < command.Length ? command[i + 1] : '\0';
+            // A separator inside quotes is part of the word, as in sed -i 's/a/b/;s/c/d/' f.
+            if (quote != '\0') { if (c == quote) quote = '\0'; cur.Append(c); continue; }
+            if (c is '"' or '\'') { quote = c; cur.Append(c); continue; }
             if (c == '\n' || c == ';')
             {
                 outp.Add(cur.ToString()); cur.Clear();
                 continue;
             }
-            // Only doubled "&&" and "||" split here. A single '&' stays in the segment and is
-            // later trimmed from a path by Add.
+            // Doubled "&&" and "||" split here.
             if ((c == '&' || c == '|') && n == c) // && or ||
             {
                 outp.Add(cur.ToString()); cur.Clear();
                 i++; // consume the second char
                 continue;
             }
-            // A pipe splits so each side is classified by its own verb.
-            if (c == '|') { outp.Add(cur.ToString()); cur.Clear(); continue; }
+            // A pipe splits so each side is classified by its own verb (the '|' of ">|" is the
+            // clobber redirect), as does a background '&' (not the one of 2>&1 or &>f).
+            if ((c == '|' && (i == 0 || command[i - 1] != '>')) || (c == '&' && n != '>' && (i == 0 || command[i - 1] is not ('>' or '<'))))
+            { outp.Add(cur.ToString()); cur.Clear(); continue; }
             cur.Append(c);
         }
         outp.Add(cur.ToString());
@@ -283,7 +289,7 @@ public static class ShellPaths
         // Bare operators return null so Extract can take the next token as the target.
         if (Array.IndexOf(RedirectOps, t) >= 0) return null; // bare op
         // Path glued to the op: `>/log`, `2>>/x`, `&>out`.
-        foreach (var op in new[] { "2>>", "&>>", ">>", "2>", "&>", "1>", ">" })
+        foreach (var op in new[] { "1>>", "2>>", "&>>", ">>", "2>", "&>", "1>", ">|", ">" })
         {
             // Longer operators are tried first, so "2>>x" gives "x" and not ">x". The length check
             // keeps a lone "2>" from becoming an empty path.

@@ -233,7 +233,12 @@ public static class WindsurfAdapter
                 if (entries.Count > 0) kept[evt.Name] = entries;
             }
         }
-        catch { /* unreadable/garbled — treat as empty; Install rewrites a clean file */ }
+        catch
+        {
+            // A garbled file may hold other tools' hooks, so Install and Uninstall fail rather
+            // than rewrite it; a blank one is empty.
+            if (File.ReadAllText(file).Trim().Length > 0) throw;
+        }
         return kept;
     }
 

@@ -134,8 +134,8 @@ internal static class FileScan
             return Regex.Replace(text, @"\\[a-z]+-?\d*\s?|[{}]", "", RegexOptions.IgnoreCase);
         // HTML/XML: tags drop, common entities decode.
         return Regex.Replace(text, @"<[^>]*>", "")
-                    .Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">")
-                    .Replace("&quot;", "\"").Replace("&#39;", "'").Replace("&nbsp;", " ");
+                    .Replace("&lt;", "<").Replace("&gt;", ">")
+                    .Replace("&quot;", "\"").Replace("&#39;", "'").Replace("&nbsp;", " ").Replace("&amp;", "&");
     }
 
     /// <summary>Parse OOXML/ODF zip entries per format and concatenate the text nodes.
@@ -174,19 +174,19 @@ internal static class FileScan
                 if (sb.Length >= MaxScanChars) break;
                 using var stream = new StreamReader(entry.Open(), Encoding.UTF8);
                 var xml = stream.ReadToEnd();
-                // Paragraph/row breaks → newline keeps "DATA-001" at a boundary so
-                // the `\b` anchoring in DLP works; tags then just drop.
-                xml = Regex.Replace(xml, @"</w:p>|</text:p>|</a:p>|</row>", "\n");
+                // Paragraph/row/cell/shared-string breaks → newline keeps "DATA-001" at a
+                // boundary so the `\b` anchoring in DLP works; tags then just drop.
+                xml = Regex.Replace(xml, @"</w:p>|</text:p>|</a:p>|</row>|</c>|</si>", "\n");
                 // Entry text is appended with no separator. Without the newline substitution
                 // above, the last word of one part would run straight into the first word of the
                 // next.
                 sb.Append(Regex.Replace(xml, "<[^>]*>", ""));
             }
 
-            // XML entities: the five predefined ones.
+            // XML entities: the five predefined ones, "&amp;" last so its output isn't decoded again.
             return sb.ToString()
-                .Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">")
-                .Replace("&quot;", "\"").Replace("&#39;", "'");
+                .Replace("&lt;", "<").Replace("&gt;", ">")
+                .Replace("&quot;", "\"").Replace("&#39;", "'").Replace("&amp;", "&");
         }
         catch { return null; }
     }

@@ -134,7 +134,7 @@ public static class McpConfigScanner
             {
                 if (proj.Value.ValueKind != JsonValueKind.Object) continue;
                 if (proj.Value.TryGetProperty("mcpServers", out var pm))
-                    outp.AddRange(ParseServerMap(pm, "claude-code", "project", Path.Combine(proj.Name, ".mcp.json")));
+                    outp.AddRange(ParseServerMap(pm, "claude-code", "project", path));
             }
         }
         return outp;
@@ -193,7 +193,12 @@ public static class McpConfigScanner
                 {
                     // Example: [mcp_servers."playwright"] gives table mcp_servers."playwright" and
                     // name playwright.
-                    var name = table["mcp_servers.".Length..].Trim('"', '\'');
+                    var rest = table["mcp_servers.".Length..];
+                    var name = rest.Trim('"', '\'');
+                    // More name past the server's own, as in [mcp_servers.playwright.env], makes a
+                    // sub-table of that server, not a server; its keys are skipped.
+                    var quoted = rest.StartsWith('"') || rest.StartsWith('\'');
+                    if (quoted ? name.Contains(rest[0]) : name.Contains('.')) name = "";
                     if (name.Length > 0)
                         current = new Server { source_app = "codex", scope = "user", server_name = name,
                                                transport = "stdio", config_path = path };
@@ -284,11 +289,16 @@ public static class McpConfigScanner
     {
         var v = s;
         // A '#' is only taken as a comment when the value is unquoted, so a quoted "a#b" stays
-        // intact.
+        // intact; after a quoted value, anything past its closing quote is dropped.
         if (!v.StartsWith('"'))
         {
             var hash = v.IndexOf('#');
             if (hash >= 0) v = v[..hash].Trim();
+        }
+        else
+        {
+            var close = v.IndexOf('"', 1);
+            if (close > 0) v = v[..(close + 1)];
         }
         return v.Trim('"', '\'');
     }

@@ -72,7 +72,9 @@ public sealed class QuicSniffWorker : BackgroundService
         IntPtr buf = Marshal.AllocHGlobal(BufLen);
         try
         {
-            await RunRecvLoop(buf, stoppingToken);
+            // Stopping shuts the handle down, so a Recv waiting while no packet arrives returns.
+            using (stoppingToken.Register(() => WinDivertNative.WinDivertShutdown(_handle, 3 /* BOTH */)))
+                await RunRecvLoop(buf, stoppingToken);
         }
         finally
         {

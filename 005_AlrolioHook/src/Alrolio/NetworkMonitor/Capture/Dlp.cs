@@ -424,7 +424,7 @@ public static class Dlp
 
     private const int AntiCueWindow = 28;
     private static readonly Regex AntiCueRx = new Regex(
-        "(?:trace|span|run|request|correlation|order|invoice|ticket|session|build|job|batch|sku|serial" +
+        "\\b(?:trace|span|run|request|correlation|order|invoice|ticket|session|build|job|batch|sku|serial" +
         "|transaction|message|event|device|node|process|thread|record|document|reference|confirmation" +
         "|tracking|shipment)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -474,36 +474,43 @@ public static class Dlp
             {
                 continue;
             }
-            if (type == "credit_card" || type == "ssn")
+            try
             {
-                // Cards need both Luhn and a network prefix; SSNs need the range check. Other
-                // types are accepted on a regex match alone.
-                var validate = type == "credit_card" ? (System.Func<string, bool>)IsCard : IsSsn;
-                foreach (Match m in rx.Matches(text))
+                if (type == "credit_card" || type == "ssn")
                 {
-                    if (InUuid(m, shielded))
+                    // Cards need both Luhn and a network prefix; SSNs need the range check. Other
+                    // types are accepted on a regex match alone.
+                    var validate = type == "credit_card" ? (System.Func<string, bool>)IsCard : IsSsn;
+                    foreach (Match m in rx.Matches(text))
                     {
-                        continue;
+                        if (InUuid(m, shielded))
+                        {
+                            continue;
+                        }
+                        // A run such as "order no. 4111 1111 1111 1111" is skipped because a cue word
+                        // falls within the 28 chars before it.
+                        if (AntiCueTypes.Contains(type) && NamedAsAnIdentifier(text, m.Index))
+                        {
+                            continue;
+                        }
+                        if (!validate(m.Value))
+                        {
+                            continue;
+                        }
+                        found.Add(type);
+                        // One verified match is enough to report the type; the remaining matches are
+                        // not checked.
+                        break;
                     }
-                    // A run such as "order no. 4111 1111 1111 1111" is skipped because a cue word
-                    // falls within the 28 chars before it.
-                    if (AntiCueTypes.Contains(type) && NamedAsAnIdentifier(text, m.Index))
-                    {
-                        continue;
-                    }
-                    if (!validate(m.Value))
-                    {
-                        continue;
-                    }
+                }
+                else if (rx.Matches(text).Cast<Match>().Any(m => !InUuid(m, shielded)))
+                {
                     found.Add(type);
-                    // One verified match is enough to report the type; the remaining matches are
-                    // not checked.
-                    break;
                 }
             }
-            else if (rx.Matches(text).Cast<Match>().Any(m => !InUuid(m, shielded)))
+            catch (RegexMatchTimeoutException)
             {
-                found.Add(type);
+                // an operator pattern that runs past its timeout finds nothing; the others still scan
             }
         }
         return found;
@@ -542,50 +549,57 @@ public static class Dlp
         // connection_string before email, decides which type claims the text.
         foreach ((string type, Regex rx) in Patterns)
         {
-            var matches = rx.Matches(current);
-            if (matches.Count == 0)
+            try
             {
-                continue;
-            }
-            // Recomputed for each pattern because earlier replacements shift offsets and can
-            // remove or break UUIDs.
-            var shielded = UuidSpans(current);
-            if (type == "credit_card" || type == "ssn")
-            {
-                var validate = type == "credit_card" ? (System.Func<string, bool>)IsCard : IsSsn;
-                bool anti = AntiCueTypes.Contains(type);
-                var valid = matches.Cast<Match>()
-                    .Where(m => !InUuid(m, shielded)
-                                && !(anti && NamedAsAnIdentifier(current, m.Index))
-                                && validate(m.Value))
-                    .ToList();
-                if (valid.Count > 0)
+                var matches = rx.Matches(current);
+                if (matches.Count == 0)
                 {
-                    found.Add(new Finding(type, valid.Count));
-                    // The callback reads current before the assignment completes, so m.Index still
-                    // points into the same string that shielded and the anti-cue window were
-                    // computed from.
-                    current = rx.Replace(current, m =>
-                        !InUuid(m, shielded) && !(anti && NamedAsAnIdentifier(current, m.Index))
-                        && validate(m.Value)
-                            ? "[REDACTED_" + type.ToUpperInvariant() + "]"
-                            : m.Value);
+                    continue;
                 }
-                continue;
-            }
+                // Recomputed for each pattern because earlier replacements shift offsets and can
+                // remove or break UUIDs.
+                var shielded = UuidSpans(current);
+                if (type == "credit_card" || type == "ssn")
+                {
+                    var validate = type == "credit_card" ? (System.Func<string, bool>)IsCard : IsSsn;
+                    bool anti = AntiCueTypes.Contains(type);
+                    var valid = matches.Cast<Match>()
+                        .Where(m => !InUuid(m, shielded)
+                                    && !(anti && NamedAsAnIdentifier(current, m.Index))
+                                    && validate(m.Value))
+                        .ToList();
+                    if (valid.Count > 0)
+                    {
+                        found.Add(new Finding(type, valid.Count));
+                        // The callback reads current before the assignment completes, so m.Index still
+                        // points into the same string that shielded and the anti-cue window were
+                        // computed from.
+                        current = rx.Replace(current, m =>
+                            !InUuid(m, shielded) && !(anti && NamedAsAnIdentifier(current, m.Index))
+                            && validate(m.Value)
+                                ? "[REDACTED_" + type.ToUpperInvariant() + "]"
+                                : m.Value);
+                    }
+                    continue;
+                }
 
-            // For non-verified types only UUID overlap filters matches; the count reports how many
-            // spans were replaced.
-            var allowed = matches.Cast<Match>().Where(m => !InUuid(m, shielded)).ToList();
-            if (allowed.Count == 0)
-            {
-                // The finding is left out too, so AnyRedacted stays false when only UUID-shaped
-                // text matched.
-                continue; // only shielded (trace/span id shaped) matches; leave as-is
+                // For non-verified types only UUID overlap filters matches; the count reports how many
+                // spans were replaced.
+                var allowed = matches.Cast<Match>().Where(m => !InUuid(m, shielded)).ToList();
+                if (allowed.Count == 0)
+                {
+                    // The finding is left out too, so AnyRedacted stays false when only UUID-shaped
+                    // text matched.
+                    continue; // only shielded (trace/span id shaped) matches; leave as-is
+                }
+                found.Add(new Finding(type, allowed.Count));
+                current = rx.Replace(current, m =>
+                    InUuid(m, shielded) ? m.Value : "[REDACTED_" + type.ToUpperInvariant() + "]");
             }
-            found.Add(new Finding(type, allowed.Count));
-            current = rx.Replace(current, m =>
-                InUuid(m, shielded) ? m.Value : "[REDACTED_" + type.ToUpperInvariant() + "]");
+            catch (RegexMatchTimeoutException)
+            {
+                // an operator pattern that runs past its timeout redacts nothing; the others still run
+            }
         }
 
         return new Result(current, found);
