@@ -61,7 +61,6 @@ public static class DeviceEnrollment
             if (!resp.IsSuccessStatusCode)
             {
                 log.Error($"enroll POST failed: HTTP {(int)resp.StatusCode}");
-                key.Dispose();
                 return null;
             }
             var payload = await resp.Content.ReadFromJsonAsync<EnrollResponse>(ct);
@@ -70,7 +69,6 @@ public static class DeviceEnrollment
             if (payload is null || string.IsNullOrEmpty(payload.IntermediatePem) || string.IsNullOrEmpty(payload.RootCertPem))
             {
                 log.Error("enroll response missing intermediate_pem or root_cert_pem");
-                key.Dispose();
                 return null;
             }
 
@@ -95,8 +93,8 @@ public static class DeviceEnrollment
         catch (Exception ex)
         {
             log.Error($"enroll failed: {ex.GetType().Name}: {ex.Message}");
-            // On success the key is handed to the caller inside Enrolled; every failure path
-            // disposes it, here or before its own return.
+            // On success the key is handed to the caller inside Enrolled, so it is disposed only
+            // on failure paths that reach this catch.
             key?.Dispose();
             return null;
         }
