@@ -6,7 +6,7 @@ namespace Alrolio.Tests;
 
 public sealed class WatcherTests(ControlPlane cp) : IClassFixture<ControlPlane>
 {
-    private static readonly string Watcher = Built.Output("001_AlrolioCoworkWatcher", "AlrolioCoworkWatcher.dll");
+    private static readonly string Watcher = Built.Output("Alrolio.CoworkWatcher", "AlrolioCoworkWatcher.dll");
 
     private const string Audit = """
         {"type":"system","subtype":"init","session_id":"s1","cwd":"/w","model":"m1","tools":["Bash"],"_audit_timestamp":"2026-12-13T10:00:00Z"}

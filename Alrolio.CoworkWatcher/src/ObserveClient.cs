@@ -174,7 +174,6 @@ public sealed class ObserveClient
         if (_dryRun)
         {
             Console.WriteLine($"[DRY] POST {path}\n      {JsonSerializer.Serialize(body)}");
-            // Plausible test result for chain exercise.
             var fake = "{\"run_id\":\"dryrun\",\"workflow_id\":\"dryrun-wf\",\"started_at\":\"\",\"date\":\""
                        + DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "\",\"created\":true}";
             // Clone detaches the element from the JsonDocument, which is never disposed here.
@@ -186,8 +185,6 @@ public sealed class ObserveClient
         // line.
         try { uri = new Uri(ApiUrl + path); } catch { return null; }
 
-        byte[] bodyBytes;
-        int status;
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, uri);
@@ -195,12 +192,12 @@ public sealed class ObserveClient
             req.Headers.Add("X-Wax-Key", ApiKey);
             // The body is serialized once to bytes, so the request carries exactly what was
             // serialized.
-            bodyBytes = JsonSerializer.SerializeToUtf8Bytes(body);
+            var bodyBytes = JsonSerializer.SerializeToUtf8Bytes(body);
             req.Content = new ByteArrayContent(bodyBytes);
             req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
             using var resp = _http.Send(req);
-            status = (int)resp.StatusCode;
+            var status = (int)resp.StatusCode;
             using var respStream = new MemoryStream();
             // The whole reply is buffered so its length can be logged and it can be parsed after
             // the response is disposed.

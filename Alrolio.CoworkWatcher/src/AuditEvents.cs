@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 using Alrolio.NetworkMonitor.Capture;
 
@@ -8,14 +6,12 @@ namespace Alrolio.CoworkWatcher;
 /// <summary>
 /// One logical event extracted from a raw audit.jsonl line.
 /// </summary>
-#pragma warning disable IDE1006
 public sealed record CoworkEvent(
     string Kind,
     string SessionId,
     string Timestamp,
     Dictionary<string, object?> Payload,
     JsonElement Raw);
-#pragma warning restore IDE1006
 
 /// <summary>
 /// Classifies raw Cowork audit.jsonl records into <see cref="CoworkEvent"/>s.
@@ -507,5 +503,5 @@ public static class AuditParser
     /// The round-trip "O" format gives ISO 8601 text with a UTC marker, so it has the same shape as
     /// timestamps taken from the log.
     /// </summary>
-    private static string IsoNow() => System.DateTime.UtcNow.ToString("O");
+    private static string IsoNow() => DateTime.UtcNow.ToString("O");
 }
