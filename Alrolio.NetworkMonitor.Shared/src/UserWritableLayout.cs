@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
+using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text.Json.Nodes;
 
 namespace Alrolio.NetworkMonitor.Shared;
 
-[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public static class UserWritableLayout
 {
     /// <summary>
@@ -30,7 +33,7 @@ public static class UserWritableLayout
 
     // Built on use, so the type still loads where Windows principals don't exist.
     internal static SecurityIdentifier Users => new(WellKnownSidType.BuiltinUsersSid, null);
-    internal static SecurityIdentifier System_ => new(WellKnownSidType.LocalSystemSid, null);
+    internal static SecurityIdentifier LocalSystem => new(WellKnownSidType.LocalSystemSid, null);
     internal static SecurityIdentifier Admins => new(WellKnownSidType.BuiltinAdministratorsSid, null);
 
     private const InheritanceFlags SubtreeInherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
@@ -43,8 +46,8 @@ public static class UserWritableLayout
     {
         try
         {
-            var root = System.Text.Json.Nodes.JsonNode.Parse(json) as System.Text.Json.Nodes.JsonObject;
-            var effective = root?["effective"] as System.Text.Json.Nodes.JsonObject ?? root;
+            var root = JsonNode.Parse(json) as JsonObject;
+            var effective = root?["effective"] as JsonObject ?? root;
             if (effective == null || !effective.ContainsKey("windows_lock_policy_dir")) return false;
             return effective["windows_lock_policy_dir"]!.GetValue<bool>();
         }
@@ -184,7 +187,7 @@ public static class UserWritableLayout
             // Unlike the lock, this leaves the ACL unprotected and keeps inherited entries, so
             // rules from the parent apply again.
             sec.SetAccessRuleProtection(false, true);
-            sec.AddAccessRule(new FileSystemAccessRule(System_, FileSystemRights.FullControl, SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
+            sec.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl, SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
             sec.AddAccessRule(new FileSystemAccessRule(Admins, FileSystemRights.FullControl, SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
             // The same Users rights set used for the user-writable subtree, inherited by
             // subfolders and files.
@@ -222,7 +225,7 @@ public static class UserWritableLayout
     // ResolveWritable() returns the per-user path if it can be written, otherwise the per-profile fallback;
     // the result is cached for ResolveTtl. Readers use AllSourceDirs()/CollectFiles, which consult the
     // per-user path, the legacy machine path and every known profile's fallback.
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Path, DateTime At)> _resolved = new();
+    private static readonly ConcurrentDictionary<string, (string Path, DateTime At)> _resolved = new();
     private static readonly TimeSpan ResolveTtl = TimeSpan.FromMinutes(5);
 
     public static string ResolveWritable(string relative, Action<string>? log = null)
@@ -310,13 +313,13 @@ public static class UserWritableLayout
         // Protected with inheritance not preserved: the dir's ACL becomes exactly these three
         // rules, so a locked parent cannot take write away from it.
         sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        sec.AddAccessRule(new FileSystemAccessRule(System_, FileSystemRights.FullControl,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        sec.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl,
+            SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(Admins, FileSystemRights.FullControl,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(Users,
             FileSystemRights.ListDirectory | FileSystemRights.CreateFiles | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
         new DirectoryInfo(dir).SetAccessControl(sec);
     }
 
@@ -327,7 +330,7 @@ public static class UserWritableLayout
             throw new IOException(path + " is a reparse point");
         var sec = new FileSecurity();
         sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        sec.AddAccessRule(new FileSystemAccessRule(System_, FileSystemRights.FullControl, AccessControlType.Allow));
+        sec.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(Admins, FileSystemRights.FullControl, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(Users,
             FileSystemRights.ListDirectory | FileSystemRights.CreateFiles | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
@@ -341,16 +344,16 @@ public static class UserWritableLayout
         // Protected so the Users rules inherited from ProgramData are dropped; otherwise the
         // verification that follows would still see write bits.
         sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        sec.AddAccessRule(new FileSystemAccessRule(System_, FileSystemRights.FullControl,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        sec.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl,
+            SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(Admins, FileSystemRights.FullControl,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
         // Inherited by children without an explicit ACL, so those become read-only for Users too;
         // the subtree and legacy paths keep their own protected grants.
         sec.AddAccessRule(new FileSystemAccessRule(Users,
             // Users keep read and traverse only on the root; no create, append or delete rights.
             FileSystemRights.ListDirectory | FileSystemRights.ReadExtendedAttributes | FileSystemRights.ExecuteFile | FileSystemRights.ReadAttributes | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            SubtreeInherit, PropagationFlags.None, AccessControlType.Allow));
         new DirectoryInfo(PolicyPaths.MachinePolicyDir).SetAccessControl(sec);
     }
 

@@ -169,12 +169,12 @@ public static class MachineConfigBroker
         // A managed or enrolled device stays bound to its control plane.
         try
         {
-            // When the credential is managed, the bound URL comes from the resolved credentials
-            // (Item2); otherwise it comes from the enrolled identity, if there is one.
+            // When the credential is managed, the bound URL comes from the resolved credentials;
+            // otherwise it comes from the enrolled identity, if there is one.
             var enrolled = DeviceIdentity.ReadEnrolled();
             var boundUrl = AlrolioConfig.IsManagedCredential
-                ? AlrolioConfig.ResolveConnectCredentials().Item2
-                : enrolled.HasValue ? enrolled.Value.Item2 : null;
+                ? AlrolioConfig.ResolveConnectCredentials().ApiUrl
+                : enrolled.HasValue ? enrolled.Value.ApiUrl : null;
             if (AlrolioConfig.IsManagedCredential || enrolled.HasValue)
             {
                 // An empty bound URL does not block the change, even on a managed or enrolled

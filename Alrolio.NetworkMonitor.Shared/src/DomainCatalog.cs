@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -69,7 +66,7 @@ public sealed class DomainCatalog
     {
         // Keys are also lowercased below; the ignore-case comparer keeps lookups tolerant either
         // way.
-        var d = new Dictionary<string, AiService>(System.StringComparer.OrdinalIgnoreCase);
+        var d = new Dictionary<string, AiService>(StringComparer.OrdinalIgnoreCase);
         foreach (var svc in services)
             foreach (var dom in svc.Domains)
                 d[dom.Trim().ToLowerInvariant()] = svc;
@@ -84,8 +81,8 @@ public sealed class DomainCatalog
             // A missing file never clears the index; whatever was loaded last, or the built-in
             // list, stays active.
             var path = PolicyPaths.MachineCatalogPath;
-            if (!System.IO.File.Exists(path)) return;
-            var mtime = System.IO.File.GetLastWriteTimeUtc(path);
+            if (!File.Exists(path)) return;
+            var mtime = File.GetLastWriteTimeUtc(path);
             lock (_lock)
             {
                 // The file is read and parsed outside the lock, so two callers can parse the same
@@ -93,7 +90,7 @@ public sealed class DomainCatalog
                 if (_lastLoadedMtime == mtime) return;
             }
 
-            var json = System.IO.File.ReadAllText(path);
+            var json = File.ReadAllText(path);
             var wrapper = JsonSerializer.Deserialize<CatalogFile>(json);
             var entries = wrapper?.Entries;
             // An empty file does not record its mtime, so it is re-read on every call until it
@@ -102,7 +99,7 @@ public sealed class DomainCatalog
 
             // Rows each carry one domain; group by service so the index still
             // maps a domain back to its service name.
-            var grouped = new Dictionary<string, List<string>>(System.StringComparer.OrdinalIgnoreCase);
+            var grouped = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (var e in entries)
             {
                 // Rows with a blank service or domain are dropped rather than failing the whole

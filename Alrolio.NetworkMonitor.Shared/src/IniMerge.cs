@@ -109,7 +109,7 @@ public static class IniMerge
             // "api_key = " and not skipped.
             existingLines = ApplyKV(existingLines, "api_key", apiKey!);
             existingLines = ApplyKV(existingLines, "api_url", apiUrl!);
-            if (!string.IsNullOrEmpty(agentSlug)) existingLines = ApplyKV(existingLines, "agent_slug", agentSlug!);
+            if (!string.IsNullOrEmpty(agentSlug)) existingLines = ApplyKV(existingLines, "agent_slug", agentSlug);
             sections[idx] = (tool, existingLines);
         }
         else
@@ -239,22 +239,22 @@ public static class IniMerge
             }));
         }
 
-        var output_lines = new List<string>();
+        var outputLines = new List<string>();
         // Whitespace-only preamble lines are dropped. Preamble comments and stray assignments are
         // written ahead of the first section.
         foreach (var pre in preamble)
             if (!string.IsNullOrWhiteSpace(pre))
-                output_lines.Add(pre);
-        foreach (var (Name, Lines) in sections)
+                outputLines.Add(pre);
+        foreach (var (name, sectionLines) in sections)
         {
-            if (output_lines.Any()) output_lines.Add("");
-            output_lines.Add("[" + Name + "]");
-            foreach (var line in Lines)
-                if (output_lines.Count == 0 || !output_lines[^1].StartsWith("[") || !string.IsNullOrWhiteSpace(line))
-                    output_lines.Add(line);
-            while (output_lines.Count > 0 && string.IsNullOrWhiteSpace(output_lines[^1]))
-                output_lines.RemoveAt(output_lines.Count - 1);
+            if (outputLines.Any()) outputLines.Add("");
+            outputLines.Add("[" + name + "]");
+            foreach (var line in sectionLines)
+                if (outputLines.Count == 0 || !outputLines[^1].StartsWith("[") || !string.IsNullOrWhiteSpace(line))
+                    outputLines.Add(line);
+            while (outputLines.Count > 0 && string.IsNullOrWhiteSpace(outputLines[^1]))
+                outputLines.RemoveAt(outputLines.Count - 1);
         }
-        return string.Join("\n", output_lines) + "\n";
+        return string.Join("\n", outputLines) + "\n";
     }
 }

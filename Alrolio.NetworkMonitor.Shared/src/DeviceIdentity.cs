@@ -26,7 +26,7 @@ public static class DeviceIdentity
         Save(new Stored(deviceToken, tenantSlug, apiUrl));
 
     /// <summary>The enrolled tenant slug and api url; null when the device isn't enrolled.</summary>
-    public static (string WorkspaceId, string ApiUrl)? ReadEnrolled()
+    public static (string TenantSlug, string ApiUrl)? ReadEnrolled()
     {
         var s = Load();
         if (s is null || string.IsNullOrEmpty(s.TenantSlug) || string.IsNullOrEmpty(s.ApiUrl)) return null;

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Runtime.Versioning;
@@ -50,7 +46,7 @@ public static class HookRegistration
     /// labels of the sources that contributed any.
     /// </summary>
     public static (ProfileState State, IReadOnlyList<string> Present) InspectManaged(string profile = "claude-code",
-        IEnumerable<(string User, string Path)> sources = null)
+        IEnumerable<(string User, string Path)>? sources = null)
     {
         var present = new List<string>();
         // The first managed source that supplies a PreToolUse matcher wins; later sources never
@@ -219,7 +215,7 @@ public static class HookRegistration
             else
             {
                 root = new JsonObject();
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             }
 
             // A "hooks" value of the wrong kind is replaced by a new object, as is a non-array
@@ -298,7 +294,7 @@ public static class HookRegistration
     internal static IEnumerable<(string User, string Home)> EnumerateProfiles()
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        RegistryKey list = null;
+        RegistryKey? list = null;
         try
         {
             list = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
@@ -315,7 +311,7 @@ public static class HookRegistration
                 // Only SIDs with the S-1-5-21- prefix are kept; other ProfileList entries are
                 // skipped.
                 if (!sid.StartsWith("S-1-5-21-", StringComparison.Ordinal)) continue;
-                string home = null;
+                string? home = null;
                 try
                 {
                     using var key = list.OpenSubKey(sid);
@@ -368,5 +364,5 @@ public static class HookRegistration
         string PreToolUseMatcher,
         string Text,
         bool Managed = false,
-        IReadOnlyList<string> Sources = null);
+        IReadOnlyList<string>? Sources = null);
 }

@@ -91,7 +91,7 @@ public static class PolicyDirSecurity
     {
         var sec = new FileSecurity();
         sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-        sec.AddAccessRule(new FileSystemAccessRule(UserWritableLayout.System_, FileSystemRights.FullControl, AccessControlType.Allow));
+        sec.AddAccessRule(new FileSystemAccessRule(UserWritableLayout.LocalSystem, FileSystemRights.FullControl, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(UserWritableLayout.Admins, FileSystemRights.FullControl, AccessControlType.Allow));
         sec.AddAccessRule(new FileSystemAccessRule(UserWritableLayout.Users, FileSystemRights.Read | FileSystemRights.Synchronize, AccessControlType.Allow));
         return sec;

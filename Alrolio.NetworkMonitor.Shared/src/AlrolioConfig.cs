@@ -26,17 +26,17 @@ public static class AlrolioConfig
         var enrolled = DeviceIdentity.ReadEnrolled();
         var userKv = ReadIniSection(UserConfigPath, ConnectSection);
         var key = userKv.GetValueOrDefault("api_key", "");
-        var dev = userKv.GetValueOrDefault("api_url", "");
+        var url = userKv.GetValueOrDefault("api_url", "");
         // A user-file key that fails the gate does not end the search; the machine file is still
         // tried.
-        if (!string.IsNullOrEmpty(key) && CredentialEligible(enrolled, dev))
-            return (key, dev);
+        if (!string.IsNullOrEmpty(key) && CredentialEligible(enrolled, url))
+            return (key, url);
 
         var machineKv = ReadIniSection(MachineConfigPath, ConnectSection);
         var mkey = machineKv.GetValueOrDefault("api_key", "");
-        var mdev = machineKv.GetValueOrDefault("api_url", "");
-        if (!string.IsNullOrEmpty(mkey) && CredentialEligible(enrolled, mdev))
-            return (mkey, mdev);
+        var murl = machineKv.GetValueOrDefault("api_url", "");
+        if (!string.IsNullOrEmpty(mkey) && CredentialEligible(enrolled, murl))
+            return (mkey, murl);
 
         return ("", "");
     }
@@ -46,13 +46,13 @@ public static class AlrolioConfig
     /// credApiUrl is non-empty and SameControlplane(enrolled.ApiUrl, credApiUrl);
     /// when not enrolled, allow iff the device is not managed.
     /// </summary>
-    private static bool CredentialEligible((string WorkspaceId, string ApiUrl)? enrolled, string credApiUrl)
+    private static bool CredentialEligible((string TenantSlug, string ApiUrl)? enrolled, string credApiUrl)
     {
         // Without an enrollment, file credentials are refused once the registry holds an ApiUrl,
         // even if it holds no ApiKey.
         if (enrolled == null) return !IsManagedDevice;
         if (string.IsNullOrEmpty(credApiUrl)) return false;
-        return SameControlplane(enrolled!.Value.ApiUrl, credApiUrl);
+        return SameControlplane(enrolled.Value.ApiUrl, credApiUrl);
     }
 
     public static bool SameControlplane(string a, string b)
