@@ -65,7 +65,7 @@ public sealed class MonitorTests(ControlPlane cp) : IClassFixture<ControlPlane>,
     {
         Directory.CreateDirectory(PolicyPaths.MachinePolicyDir);
         File.WriteAllText(PolicyPaths.MachinePolicyPath, """{"block_processes":["evilbot"," ","x"],"block_domains":["bad.example"]}""");
-        var monitor = Built.Output("003_AlrolioNetworkMonitor", "AlrolioNetworkMonitor.dll").Replace("net10.0", "net10.0-windows10.0.19041.0");
+        var monitor = Built.Output("Alrolio.NetworkMonitor", "AlrolioNetworkMonitor.dll").Replace("net10.0", "net10.0-windows10.0.19041.0");
         var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { ArgumentList = { monitor }, RedirectStandardOutput = true };
         psi.Environment["HOME"] = Built.NewHome();
         using var service = System.Diagnostics.Process.Start(psi)!;

@@ -1,6 +1,5 @@
 namespace Alrolio.NetworkMonitor;
 
-
 /// <summary>
 /// One process-flow event.
 /// </summary>

@@ -1,6 +1,4 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
-using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.NetworkMonitor;
 
@@ -31,7 +29,7 @@ internal static class FlowUploaderActivityLog
 
         // Sorted keys give every line the same field order; "error" is added only when non-empty,
         // so successful uploads omit it.
-        var dict = new System.Collections.Generic.SortedDictionary<string, object?>
+        var dict = new SortedDictionary<string, object?>
         {
             ["ts"] = DateTime.UtcNow.ToString("O"),
             ["daemon"] = DaemonName,

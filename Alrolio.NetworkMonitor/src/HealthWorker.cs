@@ -1,12 +1,10 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net.Http;
 using System.Reflection;
+using System.Runtime.Versioning;
+using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Alrolio.NetworkMonitor.Capture;
@@ -21,7 +19,7 @@ namespace Alrolio.NetworkMonitor;
 /// The beacon carries a snapshot of state gathered on each cycle. Best-effort: a failed
 /// POST or a non-2xx response is logged and never breaks capture.
 /// </summary>
-[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public sealed class HealthWorker : BackgroundService
 {
     private const string HealthPath = "/api/alrolio/v1/endpoint/health/";
@@ -134,8 +132,8 @@ public sealed class HealthWorker : BackgroundService
             CredsPresent: credsPresent,
             HvciBlocked: hvci.L0Blocked,
             CaBundleOk: CaBundleComplete(),
-            LastUploadStatus: lastUpload?.Item2,
-            LastUploadAt: lastUpload?.Item1.ToString("o"),
+            LastUploadStatus: lastUpload?.Status,
+            LastUploadAt: lastUpload?.Ts.ToString("o"),
             Services: new ServiceStates(
                 NetworkMonitor: true,
                 CoworkWatcher: ProcessRunning("AlrolioCoworkWatcher"),
@@ -210,7 +208,7 @@ public sealed class HealthWorker : BackgroundService
         {
             // Prefer the informational version so the reported agent_version reflects the build.
             var asm = typeof(HealthWorker).Assembly;
-            var info = asm.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             if (!string.IsNullOrWhiteSpace(info))
             {
                 // Build metadata after '+' is dropped, e.g. "1.4.2+abc123" reports "1.4.2".
@@ -274,9 +272,9 @@ public sealed class HealthWorker : BackgroundService
     {
         try
         {
-            using var sc = new System.ServiceProcess.ServiceController(name);
+            using var sc = new ServiceController(name);
             // Any lookup failure, including a service that is not installed, reports not running.
-            return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+            return sc.Status == ServiceControllerStatus.Running;
         }
         catch
         {
@@ -316,7 +314,7 @@ public sealed class HealthWorker : BackgroundService
         int? backlogAge = null;
         // Backlog age is computed only when spool files exist; with an empty spool both
         // spool_backlog stays 0 and spool_backlog_age_s stays null.
-        if (spool.Length is var s && s > 0)
+        if (spool.Length > 0)
         {
             // Starting at "now" means files whose creation time cannot be read are ignored, and if
             // none can be read the age comes out as 0.
@@ -337,7 +335,7 @@ public sealed class HealthWorker : BackgroundService
 
         // using_fallback is true when any profile fallback directory holds capture data,
         // and null otherwise.
-        bool fallbackCarrier = false;
+        bool usingFallback = false;
         try
         {
             foreach (var profileDir in PolicyPaths.AllProfileFallbackDirs())
@@ -347,7 +345,7 @@ public sealed class HealthWorker : BackgroundService
                 if (Directory.Exists(Path.Combine(profileDir, "capture-spool"))
                     || Directory.Exists(Path.Combine(profileDir, "extension-active")))
                 {
-                    fallbackCarrier = true;
+                    usingFallback = true;
                     break;
                 }
             }
@@ -359,7 +357,7 @@ public sealed class HealthWorker : BackgroundService
         return new PolicyDirState(
             Locked: layout.Locked,
             UserDirWritable: layout.UserDirWritable,
-            UsingFallback: fallbackCarrier ? true : (bool?)null,
+            UsingFallback: usingFallback ? true : (bool?)null,
             WritablePolicyFiles: audit.UserWritableFiles.Length > 0 ? audit.UserWritableFiles : null,
             SpoolBacklog: spool.Length,
             SpoolBacklogAgeS: backlogAge);

@@ -1,11 +1,12 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Diagnostics;
-using System.ServiceProcess;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.EventLog;
 using Alrolio.NetworkMonitor.Capture;
 using Alrolio.NetworkMonitor.Shared;
 
@@ -38,7 +39,7 @@ public static class Program
         builder.Logging.AddConsole();
         if (OperatingSystem.IsWindows() && WindowsServiceHelpers.IsWindowsService())
         {
-            builder.Logging.AddEventLog(new Microsoft.Extensions.Logging.EventLog.EventLogSettings
+            builder.Logging.AddEventLog(new EventLogSettings
             {
                 SourceName = EventLogSource,
                 LogName    = EventLogName,
@@ -46,7 +47,7 @@ public static class Program
                 // lives only on the rotating file log.
                 Filter     = (category, level) => level >= LogLevel.Information,
             });
-            builder.Logging.AddProvider(new Alrolio.NetworkMonitor.Shared.RotatingFileLoggerProvider(
+            builder.Logging.AddProvider(new RotatingFileLoggerProvider(
                 path: Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "Alrolio", "service.log"),
@@ -108,7 +109,7 @@ public static class Program
         {
             // GetService can return null, so every use of this logger is null-conditional.
             var startupLog = host.Services
-                .GetService<Microsoft.Extensions.Logging.ILoggerFactory>()
+                .GetService<ILoggerFactory>()
                 ?.CreateLogger("PolicyDirSecurity");
             try
             {
@@ -257,8 +258,7 @@ public sealed class WfpBlocker : BackgroundService
 
     private bool OpenEngine()
     {
-        // 10 = RPC_C_AUTHN_WINNT.
-        var rc = WfpInterop.FwpmEngineOpen0(null, 10u, IntPtr.Zero, IntPtr.Zero, out _engine);
+        var rc = WfpInterop.FwpmEngineOpen0(null, WfpInterop.RPC_C_AUTHN_WINNT, IntPtr.Zero, IntPtr.Zero, out _engine);
         if (rc != WfpInterop.ERROR_SUCCESS)
         {
             _logger.LogError("FwpmEngineOpen0 failed with Win32 code {Rc}. WFP blocking disabled — observation will continue but no filters will be installed.", rc);
@@ -421,14 +421,14 @@ public sealed class WfpBlocker : BackgroundService
         if (!File.Exists(path)) return Union(new List<string>());
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(path));
+            using var doc = JsonDocument.Parse(File.ReadAllBytes(path));
             if (!doc.RootElement.TryGetProperty("block_processes", out var arr) ||
-                arr.ValueKind != System.Text.Json.JsonValueKind.Array)
+                arr.ValueKind != JsonValueKind.Array)
                 return Union(new List<string>());
             var list = new List<string>(arr.GetArrayLength());
             foreach (var item in arr.EnumerateArray())
             {
-                if (item.ValueKind == System.Text.Json.JsonValueKind.String)
+                if (item.ValueKind == JsonValueKind.String)
                 {
                     var s = item.GetString();
                     // Entries are trimmed, and blank or non-string items are dropped.
@@ -542,7 +542,7 @@ public sealed class WfpBlocker : BackgroundService
                         filterCondition = condBufPtr,
                         action = new WfpInterop.FWPM_ACTION0
                         {
-                            type = 0x1001u,   // FWP_ACTION_BLOCK
+                            type = WfpInterop.FWP_ACTION_BLOCK,
                             filterType = Guid.Empty,
                         },
                     };

@@ -1,4 +1,5 @@
-using System.Threading.Tasks;
+using System.Runtime.Versioning;
+using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Alrolio.NetworkMonitor.Shared;
@@ -6,28 +7,28 @@ using Alrolio.NetworkMonitor.Shared;
 namespace Alrolio.NetworkMonitor.Capture;
 
 /// Periodically inventories locally-installed third-party AI apps and reports
-/// them to the Alrolio dashboard (card 7d2631ea — device-side app discovery).
+/// them to the Alrolio dashboard.
 ///
 /// Runs once shortly after startup and then every <see cref="ScanInterval"/>.
-[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public sealed class AppDiscoveryWorker : BackgroundService
 {
     // Refresh cadence. Re-inventory happens this often.
-    private static readonly System.TimeSpan ScanInterval = System.TimeSpan.FromHours(6);
+    private static readonly TimeSpan ScanInterval = TimeSpan.FromHours(6);
     /// <summary>
     /// Delays the first scan after service start.
     /// </summary>
-    private static readonly System.TimeSpan InitialDelay = System.TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan InitialDelay = TimeSpan.FromSeconds(30);
 
     // Second scan lands shortly after the first so `scanned_at` keeps changing for
-    // the card's 2-cycle quorum.
-    private static readonly System.TimeSpan SecondScanDelay = System.TimeSpan.FromMinutes(15);
+    // the dashboard's 2-cycle quorum.
+    private static readonly TimeSpan SecondScanDelay = TimeSpan.FromMinutes(15);
 
     // A scan cycle that wedges inside a synchronous call stops the whole loop at the
     // cycle's first await while the service still logs "running".
     // If a cycle outlives the watchdog we abandon it (its task keeps draining on the
     // thread pool), log loudly, and schedule the next cycle — never a silent stall.
-    private static readonly System.TimeSpan CycleWatchdog = System.TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan CycleWatchdog = TimeSpan.FromMinutes(10);
 
     private readonly ILogger<AppDiscoveryWorker> _logger;
 
@@ -36,13 +37,13 @@ public sealed class AppDiscoveryWorker : BackgroundService
         _logger = logger;
     }
 
-    protected override async Task ExecuteAsync(System.Threading.CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         try
         {
             await Task.Delay(InitialDelay, stoppingToken);
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             return;
         }
@@ -55,7 +56,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
         // wedged inside a synchronous native call, so a wedged cycle simply occupies
         // its single abandoned slot, and the next cycle is *skipped* while it runs —
         // pool damage stays constant instead of growing every cycle.
-        System.Threading.Tasks.Task? inFlight = null;
+        Task? inFlight = null;
 
         try
         {
@@ -79,11 +80,11 @@ public sealed class AppDiscoveryWorker : BackgroundService
                 else
                 {
                 _logger.LogInformation("app-discovery: cycle {Cycle} starting", cycle);
-                var started = System.DateTime.UtcNow;
+                var started = DateTime.UtcNow;
                 // Scan off the host's base execution context, on a thread-pool task
                 // the watchdog below can abandon.
-                inFlight = System.Threading.Tasks.Task.Run(
-                    () => ScanAndPost(log, stoppingToken), System.Threading.CancellationToken.None);
+                inFlight = Task.Run(
+                    () => ScanAndPost(log, stoppingToken), CancellationToken.None);
                 // If stoppingToken fires, the delay completes as cancelled and wins, which falls
                 // through to the stop check rather than throwing here.
                 var winner = await Task.WhenAny(inFlight, Task.Delay(CycleWatchdog, stoppingToken));
@@ -98,11 +99,11 @@ public sealed class AppDiscoveryWorker : BackgroundService
                         // watchdog abandons the scan.
                         inFlight = null;
                     }
-                    catch (System.OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                    catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                     {
                         return;
                     }
-                    catch (System.Exception e)
+                    catch (Exception e)
                     {
                         inFlight = null;
                         _logger.LogError(e, "app-discovery: cycle {Cycle} failed", cycle);
@@ -123,7 +124,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
                     // logging.
                     await Task.Delay(first ? SecondScanDelay : ScanInterval, stoppingToken);
                 }
-                catch (System.OperationCanceledException)
+                catch (OperationCanceledException)
                 {
                     return;
                 }
@@ -131,7 +132,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
                 first = false;
             }
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             _logger.LogError(e, "app-discovery: loop exited unexpectedly after cycle {Cycle}; inventory will not refresh", cycle);
             // Rethrowing lets the host treat the background service as faulted instead of ending
@@ -149,7 +150,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
         }
     }
 
-    private static async Task ScanAndPost(LoggerAdapter log, System.Threading.CancellationToken ct)
+    private static async Task ScanAndPost(LoggerAdapter log, CancellationToken ct)
     {
         // Missing credentials end the cycle before any network call, so an unconnected device
         // never contacts the dashboard.
@@ -172,7 +173,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
             await AppScanner.PostAsync(apiUrl, apiKey, apps, log, ct);
         }
 
-        // MCP server config scan (card ebee7fab). Ride-along on this cycle — no new
+        // MCP server config scan. Ride-along on this cycle — no new
         // worker/interval; runs after the app scan, whether or not any apps were found.
         try
         {
@@ -181,7 +182,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
             var mcpServers = McpConfigScanner.Scan(log);
             await McpConfigScanner.PostAsync(apiUrl, apiKey, mcpServers, log, ct);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             log.Notice($"mcp-scan: {ex.Message}");
         }
@@ -193,19 +194,19 @@ public sealed class AppDiscoveryWorker : BackgroundService
     /// Platform-bundled shared data (not the merged per-org policy), so it rides this
     /// endpoint-key channel on its own the way the AppProfile catalog does.
     ///
-    /// ROBUSTNESS (card 8e424269): fetch + check the entry list is non-empty
+    /// ROBUSTNESS: fetch + check the entry list is non-empty
     /// BEFORE overwriting so a bad fetch can't truncate the enforced list; only replace
     /// on a good fetch; keep the existing catalog on failure.
     /// </summary>
-    private static async Task SyncDomainCatalog(string apiUrl, string apiKey, LoggerAdapter log, System.Threading.CancellationToken ct)
+    private static async Task SyncDomainCatalog(string apiUrl, string apiKey, LoggerAdapter log, CancellationToken ct)
     {
         try
         {
             // A new client per call with a 30-second timeout bounds each fetch independently of
             // the cycle watchdog.
-            using var http = new System.Net.Http.HttpClient { Timeout = System.TimeSpan.FromSeconds(30) };
-            using var req = new System.Net.Http.HttpRequestMessage(
-                System.Net.Http.HttpMethod.Get,
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+            using var req = new HttpRequestMessage(
+                HttpMethod.Get,
                 apiUrl.TrimEnd('/') + "/api/alrolio/v1/endpoint/catalog/");
             req.Headers.Add("X-Wax-Key", apiKey);
 
@@ -219,11 +220,11 @@ public sealed class AppDiscoveryWorker : BackgroundService
             // The raw bytes are both validated and written, so the file on disk is exactly the
             // response that passed the shape check.
             var json = await resp.Content.ReadAsByteArrayAsync(ct);
-            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             // A root without an "entries" array, or with zero entries, counts as bad; invalid JSON
             // throws and lands in the catch, which also keeps the existing file.
             if (!doc.RootElement.TryGetProperty("entries", out var entries) ||
-                entries.ValueKind != System.Text.Json.JsonValueKind.Array ||
+                entries.ValueKind != JsonValueKind.Array ||
                 entries.GetArrayLength() == 0)
             {
                 log.Notice("domain-catalog: bad/empty shape — keeping existing");
@@ -232,14 +233,14 @@ public sealed class AppDiscoveryWorker : BackgroundService
 
             // The policy directory may not exist yet on a fresh install, and CreateDirectory does
             // nothing when it does.
-            System.IO.Directory.CreateDirectory(PolicyPaths.MachinePolicyDir);
+            Directory.CreateDirectory(PolicyPaths.MachinePolicyDir);
             PolicyDirSecurity.WriteProtected(
                 PolicyPaths.MachineCatalogPath,
                 json,
                 m => log.Notice(m));
             log.Notice($"domain-catalog: wrote catalog.json ({json.Length}B)");
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             log.Notice($"domain-catalog: {e.Message}");
         }

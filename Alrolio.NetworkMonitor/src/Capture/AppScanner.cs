@@ -1,8 +1,11 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Runtime.Versioning;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
+using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.NetworkMonitor.Capture;
 
@@ -66,7 +69,7 @@ public static class AppScanner
         {
             device = new
             {
-                machine_guid = Alrolio.NetworkMonitor.Shared.HardwareIdentity.ReadOrUnknown(),
+                machine_guid = HardwareIdentity.ReadOrUnknown(),
                 hostname = Environment.MachineName,
                 os = "Windows",
                 os_version = Environment.OSVersion.Version.ToString(),
@@ -77,7 +80,7 @@ public static class AppScanner
             HttpMethod.Post, apiUrl.TrimEnd('/') + "/api/alrolio/v1/endpoint/device-apps/")
         {
             Content = new StringContent(
-                JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json"),
+                JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),
         };
         msg.Headers.Add("X-Wax-Key", apiKey);
         using var resp = await http.SendAsync(msg, ct);
@@ -257,7 +260,7 @@ public static class AppScanner
         {
             // Reading ProcessName can throw if a process exits mid-enumeration; those become ""
             // and are filtered out. ".exe" is appended so names compare with catalog exe names.
-            return System.Diagnostics.Process.GetProcesses()
+            return Process.GetProcesses()
                 .Select(p => { try { return p.ProcessName + ".exe"; } catch { return ""; } })
                 .Where(n => !string.IsNullOrEmpty(n))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -418,10 +421,10 @@ public static class AppScanner
 
         // Package family names are matched against the catalog's appx_ids.
         var msixHit = msix.FirstOrDefault(p =>
-            Alrolio.NetworkMonitor.Shared.CatalogMatch.AppxFamilyMatches(app.AppxIds, p.FamilyName));
+            CatalogMatch.AppxFamilyMatches(app.AppxIds, p.FamilyName));
 
         var procHit = running.FirstOrDefault(proc =>
-            Alrolio.NetworkMonitor.Shared.CatalogMatch.ProcessMatches(
+            CatalogMatch.ProcessMatches(
                 (app.ProcessNames ?? new List<string>()).Concat(app.ExeNames ?? new List<string>()),
                 proc));
 

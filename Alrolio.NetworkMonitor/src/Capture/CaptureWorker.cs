@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -109,7 +110,7 @@ public sealed class CaptureWorker : BackgroundService
     {
         JsonObject? req;
         try { req = JsonNode.Parse(line) as JsonObject; }
-        catch (System.Text.Json.JsonException) { req = null; }
+        catch (JsonException) { req = null; }
         var type = req?["type"] is JsonValue t && t.TryGetValue<string>(out var s) ? s : "";
         return type switch
         {

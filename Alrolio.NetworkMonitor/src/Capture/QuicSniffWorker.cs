@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Runtime.Versioning;
+using System.Threading.Channels;
 
 namespace Alrolio.NetworkMonitor.Capture;
 
@@ -18,7 +18,7 @@ public sealed class QuicSniffWorker : BackgroundService
     private const int BufLen = 65536;
 
     private readonly ILogger<QuicSniffWorker> _logger;
-    private readonly System.Threading.Channels.ChannelWriter<FlowSignal> _emit;
+    private readonly ChannelWriter<FlowSignal> _emit;
     private IntPtr _handle = WinDivertNative.INVALID_HANDLE;
 
     public QuicSniffWorker(ILogger<QuicSniffWorker> logger, EtwSubscriber etw)
@@ -157,7 +157,7 @@ public sealed class QuicSniffWorker : BackgroundService
         if (string.IsNullOrEmpty(sni)) return;
 
         // Format dst IP as dotted quad (high byte first).
-        string dstIpStr = $@"{(byte)(dstIp >> 24)}.{(byte)(dstIp >> 16)}.{(byte)(dstIp >> 8)}.{(byte)dstIp}";
+        string dstIpStr = $"{(byte)(dstIp >> 24)}.{(byte)(dstIp >> 16)}.{(byte)(dstIp >> 8)}.{(byte)dstIp}";
 
         _logger.LogDebug("QUIC SNI {Sni} → {Ip}:{Port}", sni, dstIpStr, dstPort);
 

@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Security.Cryptography;
+using System.Runtime.Versioning;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Alrolio.NetworkMonitor.Capture {
@@ -22,7 +19,7 @@ namespace Alrolio.NetworkMonitor.Capture {
 /// LocalMachine store access requires elevation; if LocalMachine is unavailable
 /// we fall back to CurrentUser so the agent still functions for the dev harness.
 /// </summary>
-[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+[SupportedOSPlatform("windows")]
 public static class TrustStore {
 
     /// <summary>FriendlyName on the device intermediate — our reusable lookup key.</summary>
@@ -203,9 +200,9 @@ public static class TrustStore {
         var root = LoadRoot();
         // CopyWithPrivateKey returns a new certificate bound to the device key; the store entry
         // itself stays public-only.
-        var clean = intermediate.CopyWithPrivateKey(deviceKey);
+        var withKey = intermediate.CopyWithPrivateKey(deviceKey);
         log.Notice($"loaded key-matched intermediate (thumbprint={intermediate.Thumbprint}); root=" + (root == null ? "absent" : root.Thumbprint));
-        return (clean, root!);
+        return (withKey, root!);
     }
 
     private static List<X509Certificate2> LoadAllIntermediates() {
