@@ -8,7 +8,7 @@ namespace Alrolio.NetworkMonitor.Shared;
 /// </summary>
 public static class DeviceOrigin
 {
-    private const int MaxConsecutiveFailures = 5;
+    public const int MaxConsecutiveFailures = 5;
     private static readonly object Gate = new();
     private static int _failures;
 

@@ -1,6 +1,6 @@
-using System;
-using System.Net.Http;
+using System.Diagnostics;
 using System.Runtime.Versioning;
+using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -37,7 +37,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
     /// Runs until the host stops; cancellation during any sleep exits the loop rather than
     /// throwing.
     /// </summary>
-    protected override async System.Threading.Tasks.Task ExecuteAsync(System.Threading.CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         _logger.LogInformation("GarmeDor starting (PID {Pid}). Writes to {Policy} + {Eff}", Environment.ProcessId, PolicyPaths.MachinePolicyPath, PolicyPaths.MachineEffectiveGuardPath);
 
@@ -62,7 +62,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
                 }
                 try
                 {
-                    await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(30), stoppingToken);
+                    await Task.Delay(TimeSpan.FromSeconds(30), stoppingToken);
                 }
                 catch (OperationCanceledException) { break; }
                 continue;
@@ -80,7 +80,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
             var delay = NextDelay(backoff);
             try
             {
-                await System.Threading.Tasks.Task.Delay(delay, stoppingToken);
+                await Task.Delay(delay, stoppingToken);
             }
             catch (OperationCanceledException)
             {
@@ -101,7 +101,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
         return TimeSpan.FromSeconds(Math.Max(1, baseSpan.TotalSeconds + jitter));
     }
 
-    private async System.Threading.Tasks.Task<TimeSpan?> PollOnceAsync(DaemonProfile profile, System.Threading.CancellationToken ct)
+    private async Task<TimeSpan?> PollOnceAsync(DaemonProfile profile, CancellationToken ct)
     {
         // The stored etag is sent as If-None-Match so an unchanged policy comes back as 304 with
         // no body to rewrite.
@@ -119,7 +119,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
             req.Headers.IfNoneMatch.ParseAdd("\"" + etag + "\"");
 
         // Wire trace — one Activity Log row per HTTP exchange, with no body bytes.
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         // Stays 0 when the transport fails, which later routes to the default branch with backoff
         // but no "Unexpected HTTP" warning.
         int statusCode = 0;
@@ -157,7 +157,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
             if (DeviceOrigin.RecordFailure())
                 _logger.LogWarning(
                     "re-pointed origin failed {N} times consecutively — reverting to the enrolment origin",
-                    5);
+                    DeviceOrigin.MaxConsecutiveFailures);
         }
         else if (statusCode is >= 200 and < 400)
         {
@@ -249,11 +249,11 @@ public sealed class PolicyDaemonWorker : BackgroundService
     /// <summary>GET /v1/guard/effective and persist the merged bundle if it
     /// changed. Older controlplanes that don't have the endpoint return
     /// 404; we just skip quietly — the Activity Log carries the diagnostic.</summary>
-    private async System.Threading.Tasks.Task FetchEffectiveAsync(
-        DaemonProfile profile, string hardwareUuid, System.Threading.CancellationToken ct)
+    private async Task FetchEffectiveAsync(
+        DaemonProfile profile, string hardwareUuid, CancellationToken ct)
     {
         var url = profile.ApiUrl.TrimEnd('/') + "/api/alrolio/v1/guard/effective/";
-        var qs = new System.Collections.Generic.List<string>();
+        var qs = new List<string>();
         if (!string.IsNullOrEmpty(profile.AgentSlug))
             qs.Add("agent_slug=" + Uri.EscapeDataString(profile.AgentSlug));
         if (!string.IsNullOrEmpty(hardwareUuid))
@@ -264,7 +264,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
         req.Headers.Add("X-Wax-Key", profile.ApiKey);
         req.Headers.Accept.ParseAdd("application/json");
 
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         int statusCode = 0;
         long bytes = 0;
         string? transportError = null;
@@ -273,7 +273,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
         {
             // Separate 30 s limit not tied to the stopping token, so shutdown waits for this call
             // to finish or time out.
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             using var resp = await _http.SendAsync(req, cts.Token);
             statusCode = (int)resp.StatusCode;
             body = await resp.Content.ReadAsByteArrayAsync(cts.Token);
@@ -311,7 +311,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
                         // Each reconcile step has its own try so one failing step does not stop
                         // the steps after it.
                         BrowserHostGrant.ApplyFromEffective(
-                            System.Text.Encoding.UTF8.GetString(body),
+                            Encoding.UTF8.GetString(body),
                             m => _logger.LogInformation("{Message}", m));
                     }
                     catch (Exception ex)
@@ -322,10 +322,10 @@ public sealed class PolicyDaemonWorker : BackgroundService
                     // installed hook binary.
                     try
                     {
-                        var hookExe = System.IO.Path.Combine(
+                        var hookExe = Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                             "Alrolio", "Setup", "wax-hook.exe");
-                        if (System.IO.File.Exists(hookExe))
+                        if (File.Exists(hookExe))
                             CodexManagedConfig.Install(hookExe, false,
                                 m => _logger.LogInformation("{Message}", m));
 
@@ -359,15 +359,15 @@ public sealed class PolicyDaemonWorker : BackgroundService
                     {
                         // Reads the file just written, or the previous one if the write failed;
                         // absent or unreadable means unlocked.
-                        bool managed = false;
+                        bool lockEnabled = false;
                         try
                         {
                             var ep = PolicyPaths.MachineEffectiveGuardPath;
-                            if (System.IO.File.Exists(ep))
-                                managed = UserWritableLayout.LockEnabledFromEffective(System.IO.File.ReadAllText(ep));
+                            if (File.Exists(ep))
+                                lockEnabled = UserWritableLayout.LockEnabledFromEffective(File.ReadAllText(ep));
                         }
                         catch { /* fail-safe: absent/unreadable → unlocked (never risk managed lockdown) */ }
-                        UserWritableLayout.Reconcile(m => _logger.LogInformation("{Message}", m), managed);
+                        UserWritableLayout.Reconcile(m => _logger.LogInformation("{Message}", m), lockEnabled);
                     }
                     catch (Exception ex)
                     {
@@ -421,20 +421,20 @@ public sealed class PolicyDaemonWorker : BackgroundService
             var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string file = host switch
             {
-                "gemini"       => System.IO.Path.Combine(commonAppData, "gemini-cli", "settings.json"),
-                "opencode"     => System.IO.Path.Combine(commonAppData, "opencode", "alrolio.ts"),
-                "claude-code"  => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                "gemini"       => Path.Combine(commonAppData, "gemini-cli", "settings.json"),
+                "opencode"     => Path.Combine(commonAppData, "opencode", "alrolio.ts"),
+                "claude-code"  => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                                                           "ClaudeCode", "managed-settings.d", "50-alrolio-hooks.json"),
-                "cursor"       => System.IO.Path.Combine(commonAppData, "Cursor", "hooks.json"),
-                "windsurf"     => System.IO.Path.Combine(commonAppData, "Devin", "hooks.json"),
-                "copilot"      => System.IO.Path.Combine(commonAppData, "GitHub", "Copilot", "policy.d", "alrolio.json"),
-                "cowork"       => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                "cursor"       => Path.Combine(commonAppData, "Cursor", "hooks.json"),
+                "windsurf"     => Path.Combine(commonAppData, "Devin", "hooks.json"),
+                "copilot"      => Path.Combine(commonAppData, "GitHub", "Copilot", "policy.d", "alrolio.json"),
+                "cowork"       => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                                                           "Claude", "org-plugins", "alrolio", "hooks", "hooks.json"),
                 _              => "",
             };
             // Unknown host names map to an empty path and so always trigger an install attempt.
-            if (file.Length == 0 || !System.IO.File.Exists(file)) return false;
-            var txt = System.IO.File.ReadAllText(file);
+            if (file.Length == 0 || !File.Exists(file)) return false;
+            var txt = File.ReadAllText(file);
             return txt.Contains(hookExe, StringComparison.OrdinalIgnoreCase)
                 || txt.Contains(hookExe.Replace("\\", "\\\\"), StringComparison.OrdinalIgnoreCase);
         }
@@ -451,7 +451,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
     {
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(hookExe, args)
+            var psi = new ProcessStartInfo(hookExe, args)
             {
                 UseShellExecute        = false,
                 CreateNoWindow         = true,
@@ -460,7 +460,7 @@ public sealed class PolicyDaemonWorker : BackgroundService
             };
             // Runs directly without a shell so arguments are not reinterpreted and no window
             // appears under the service account.
-            using var p = System.Diagnostics.Process.Start(psi);
+            using var p = Process.Start(psi);
             if (p == null) return;
             // Both pipes are drained while the hook runs, so a long output can't fill one and
             // stall it. On timeout the whole tree is killed and nothing is logged.
@@ -485,10 +485,10 @@ public sealed class PolicyDaemonWorker : BackgroundService
     {
         try
         {
-            if (!System.IO.File.Exists(path)) return true;
+            if (!File.Exists(path)) return true;
             // An unreadable file counts as different so the write is attempted rather than
             // silently skipped.
-            return !System.IO.File.ReadAllBytes(path).AsSpan().SequenceEqual(data);
+            return !File.ReadAllBytes(path).AsSpan().SequenceEqual(data);
         }
         catch { return true; }
     }
@@ -510,8 +510,8 @@ public sealed class PolicyDaemonWorker : BackgroundService
     {
         try
         {
-            if (!System.IO.File.Exists(PolicyPaths.MachinePolicyEtagPath)) return null;
-            using var doc = JsonDocument.Parse(System.IO.File.ReadAllBytes(PolicyPaths.MachinePolicyEtagPath));
+            if (!File.Exists(PolicyPaths.MachinePolicyEtagPath)) return null;
+            using var doc = JsonDocument.Parse(File.ReadAllBytes(PolicyPaths.MachinePolicyEtagPath));
             if (doc.RootElement.ValueKind == JsonValueKind.Object &&
                 doc.RootElement.TryGetProperty("etag", out var e) &&
                 e.ValueKind == JsonValueKind.String)

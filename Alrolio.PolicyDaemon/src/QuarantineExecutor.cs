@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Text.Json;
@@ -186,7 +187,7 @@ public sealed class QuarantineExecutor
             cts.CancelAfter(TimeSpan.FromSeconds(20));
             using var resp = await _http.SendAsync(req, cts.Token);
             // Only 200 is accepted; any other status, including 204, ends the poll silently.
-            if (resp.StatusCode != System.Net.HttpStatusCode.OK) return;
+            if (resp.StatusCode != HttpStatusCode.OK) return;
             body = await resp.Content.ReadAsByteArrayAsync(cts.Token);
         }
         catch (Exception ex)
@@ -210,10 +211,9 @@ public sealed class QuarantineExecutor
             foreach (var raw in arr.EnumerateArray())
             {
                 if (raw.ValueKind != JsonValueKind.Object) continue;
-                string cmd;
                 if (!raw.TryGetProperty("command", out var cmdEl) ||
                     cmdEl.ValueKind != JsonValueKind.String) continue;
-                cmd = cmdEl.GetString()!;
+                var cmd = cmdEl.GetString()!;
                 // Other command types are not acked, so they stay queued on the server.
                 if (cmd != "quarantine_device") continue;
                 if (!raw.TryGetProperty("id", out var idEl) ||

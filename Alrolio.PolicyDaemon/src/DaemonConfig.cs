@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.PolicyDaemon;
@@ -61,7 +58,7 @@ public static class DaemonConfig
                 // With no enrollment on record, the filter is off and any complete entry is
                 // accepted.
                 if (enrolled is not null
-                    && !AlrolioConfig.SameControlplane(enrolled.Value.Item2, apiUrl))
+                    && !AlrolioConfig.SameControlplane(enrolled.Value.ApiUrl, apiUrl))
                     continue; // stale profile for a different control plane
                 return new DaemonProfile(
                     key, apiUrl, apiKey, profile.GetValueOrDefault("agent_slug", ""));

@@ -1,8 +1,8 @@
-using System;
-using System.Runtime.Versioning;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
+using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.PolicyDaemon;
 
@@ -29,7 +29,7 @@ public static class Program
         builder.Logging.ClearProviders();
         builder.Logging.AddConsole();
         if (OperatingSystem.IsWindows() &&
-            Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceHelpers.IsWindowsService())
+            WindowsServiceHelpers.IsWindowsService())
         {
             // Event Log and file log are added only when running as a service; in a console run
             // stdout is enough.
@@ -42,13 +42,13 @@ public static class Program
             });
             // Rotating file log for the Setup tab's Logs section. The
             // SYSTEM-account daemon's stdout/stderr are otherwise lost.
-            var logDir = System.IO.Path.Combine(
+            var logDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Alrolio");
             // Created up front so the file provider has a folder to write into on first start.
-            System.IO.Directory.CreateDirectory(logDir);
-            builder.Logging.AddProvider(new Alrolio.NetworkMonitor.Shared.RotatingFileLoggerProvider(
-                System.IO.Path.Combine(logDir, "policy-daemon.log"),
+            Directory.CreateDirectory(logDir);
+            builder.Logging.AddProvider(new RotatingFileLoggerProvider(
+                Path.Combine(logDir, "policy-daemon.log"),
                 maxBytes: 8L * 1024L * 1024L,
                 minimum: LogLevel.Debug));
         }
