@@ -67,7 +67,7 @@ public sealed class AlrolioHookConfig
             if (!all.TryGetValue(p, out var sec)) continue;
             if (string.IsNullOrEmpty(apiUrl) && sec.TryGetValue("api_url", out var u) && !string.IsNullOrEmpty(u)) apiUrl = u;
             if (string.IsNullOrEmpty(apiKey) && sec.TryGetValue("api_key", out var k) && !string.IsNullOrEmpty(k)) apiKey = k;
-            if (string.IsNullOrEmpty(agentSlug) && sec.TryGetValue("agent_slug", out var tenSlug) && !string.IsNullOrEmpty(tenSlug)) agentSlug = tenSlug;
+            if (string.IsNullOrEmpty(agentSlug) && sec.TryGetValue("agent_slug", out var slugValue) && !string.IsNullOrEmpty(slugValue)) agentSlug = slugValue;
             if (string.IsNullOrEmpty(failDefault) && sec.TryGetValue("policy_check_fail_default", out var fdv) && !string.IsNullOrEmpty(fdv)) failDefault = fdv;
             // Stops once both URL and key are found, so agent_slug and policy_check_fail_default
             // from later sections are not picked up after that point.
@@ -81,8 +81,8 @@ public sealed class AlrolioHookConfig
         // for another controlplane is then dropped along with its key, leaving the config
         // unconfigured unless ALROLIO_API_URL fills the URL.
         if (string.IsNullOrEmpty(envKey) && OperatingSystem.IsWindows() && !string.IsNullOrEmpty(apiUrl)
-            && DeviceIdentity.ReadEnrolled() is { } sealed_org
-            && !AlrolioConfig.SameControlplane(sealed_org.Item2, apiUrl))
+            && DeviceIdentity.ReadEnrolled() is { } sealedOrg
+            && !AlrolioConfig.SameControlplane(sealedOrg.ApiUrl, apiUrl))
         {
             // A config file pointing at a different controlplane must not shadow the sealed org.
             apiUrl = "";

@@ -5,11 +5,7 @@
 // Windows: Antigravity will not execute a bare .exe hook command (nothing
 // starts, nothing is reported), but it does execute a .cmd. So the
 // registration points at a generated launcher rather than the binary directly.
-#nullable enable
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -43,7 +39,7 @@ internal static class AntigravityAdapter
         };
 
     public static string HooksPath => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
+        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
         ".gemini", "config", "hooks.json");
 
     private static string Str(JsonNode? o, params string[] keys)
@@ -169,7 +165,7 @@ internal static class AntigravityAdapter
         {
             ["session_id"] = session,
             ["cwd"] = cwd,
-            ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture),
+            ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
         };
         var tp = Str(d, "transcriptPath");
         if (tp.Length > 0) o["transcript_path"] = tp;
@@ -281,7 +277,7 @@ internal static class AntigravityAdapter
         try
         {
             var dir = launcherDir ?? Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Alrolio");
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alrolio");
             Directory.CreateDirectory(dir);
             // GetShortPathNameW only answers for a path that exists, which is why the directory is
             // created first. When no short form is available the spaced directory is kept as it

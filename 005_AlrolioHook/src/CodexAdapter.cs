@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Alrolio.NetworkMonitor.Shared;
@@ -8,7 +7,7 @@ namespace Alrolio.Hook;
 public static class CodexAdapter
 {
     /// <summary>Hook event names accepted from Codex.</summary>
-    public static readonly HashSet<string> ValidEvents = new(CodexManagedConfig.Events, System.StringComparer.Ordinal);
+    public static readonly HashSet<string> ValidEvents = new(CodexManagedConfig.Events, StringComparer.Ordinal);
 
     /// <summary>Extract the file paths Codex's patch block touches.</summary>
     public static List<string> PatchPaths(string? patch)
@@ -37,7 +36,7 @@ public static class CodexAdapter
     public static (string SyntheticEvent, JsonElement Payload) Normalize(JsonElement d)
     {
         var ev = JsonHelpers.GetString(d, "hook_event_name");
-        if (!string.Equals(JsonHelpers.GetString(d, "tool_name"), "apply_patch", System.StringComparison.Ordinal))
+        if (!string.Equals(JsonHelpers.GetString(d, "tool_name"), "apply_patch", StringComparison.Ordinal))
             return (ev, d);
 
         // A missing or non-object tool_input leaves ti as default, so no patch text is read and
@@ -92,7 +91,7 @@ public static class CodexAdapter
             case "ask":
                 // An ask on PreToolUse emits nothing and exits 0, so the tool call proceeds as if
                 // allowed.
-                if (string.Equals(codexEvent, "PreToolUse", System.StringComparison.Ordinal))
+                if (string.Equals(codexEvent, "PreToolUse", StringComparison.Ordinal))
                     return (null, 0);
                 return (JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
                 {
@@ -111,7 +110,7 @@ public static class CodexAdapter
         // A null or empty reason falls back to a fixed message so the assistant never shows a
         // blank block reason.
         var reason = string.IsNullOrEmpty(outcome.Reason) ? "Blocked by Alrolio policy." : outcome.Reason;
-        if (string.Equals(codexEvent, "PreToolUse", System.StringComparison.Ordinal))
+        if (string.Equals(codexEvent, "PreToolUse", StringComparison.Ordinal))
         {
             return (JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
             {

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Text.Json;
 
 namespace Alrolio.Hook;
@@ -28,7 +25,7 @@ public static class CopilotAdapter
     /// Keys are the camelCase Copilot event names; both postToolUse and postToolUseFailure map to
     /// PostToolUse, and subagentStart maps to SubagentStop.
     /// </summary>
-    public static readonly Dictionary<string, string> EventToClaudeCode = new(System.StringComparer.Ordinal)
+    public static readonly Dictionary<string, string> EventToClaudeCode = new(StringComparer.Ordinal)
     {
         ["sessionStart"] = "SessionStart",
         ["userPromptSubmitted"] = "UserPromptSubmit",
@@ -234,7 +231,7 @@ public static class CopilotAdapter
     {
         try
         {
-            var path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 ".copilot", "hooks", "alrolio.json");
             if (File.Exists(path)) File.Delete(path);
             return true;
@@ -253,7 +250,7 @@ public static class CopilotAdapter
             string[] events;
             if (disabled)
             {
-                events = System.Array.Empty<string>();
+                events = Array.Empty<string>();
             }
             else if (profile != null)
             {
@@ -273,7 +270,7 @@ public static class CopilotAdapter
                 events = InstalledEvents;
             }
 
-            var dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".copilot", "hooks");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".copilot", "hooks");
             var path = Path.Combine(dir, "alrolio.json");
             Directory.CreateDirectory(dir);
             // A path containing a space is wrapped in double quotes so the command line splits
@@ -284,7 +281,7 @@ public static class CopilotAdapter
                 ["type"] = "command",
                 ["command"] = quoted + " --app copilot --profile copilot",
             };
-            var hooks = new Dictionary<string, object?>(System.StringComparer.Ordinal);
+            var hooks = new Dictionary<string, object?>(StringComparer.Ordinal);
             foreach (var camel in events)
             {
                 // Every event shares the same hook object, and the file is overwritten entirely on

@@ -195,8 +195,8 @@ public static class CursorAdapter
         // Round-tripping through text turns the mixed dictionary into a JsonElement; Clone lets
         // the element outlive the document.
         var revJson = JsonSerializer.Serialize(output);
-        using var root_doc = System.Text.Json.JsonDocument.Parse(revJson);
-        return ((string)output["hook_event_name"]!, root_doc.RootElement.Clone());
+        using var rootDoc = JsonDocument.Parse(revJson);
+        return ((string)output["hook_event_name"]!, rootDoc.RootElement.Clone());
     }
 
     public static (byte[] responseBytes, int exitCode) Render(HookOutcome outcome, string cursorEvent)

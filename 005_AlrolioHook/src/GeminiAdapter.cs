@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -85,19 +82,19 @@ internal static class GeminiAdapter
         {
             case "run_shell_command": return ("Bash",
                 new JsonObject {
-                    ["command"]     = S(input, "command"),
-                    ["description"] = S(input, "description"),
+                    ["command"]     = Str(input, "command"),
+                    ["description"] = Str(input, "description"),
                 });
             case "write_file": return ("Write",
                 new JsonObject {
-                    ["file_path"] = S(input, "file_path"),
-                    ["content"]   = S(input, "content"),
+                    ["file_path"] = Str(input, "file_path"),
+                    ["content"]   = Str(input, "content"),
                 });
             case "replace": return ("Edit",
                 new JsonObject {
-                    ["file_path"]  = S(input, "file_path"),
-                    ["old_string"] = S(input, "old_string"),
-                    ["new_string"] = S(input, "new_string"),
+                    ["file_path"]  = Str(input, "file_path"),
+                    ["old_string"] = Str(input, "old_string"),
+                    ["new_string"] = Str(input, "new_string"),
                 });
             case "read_file":
             // Passthrough inputs are deep-cloned because a JsonNode can have only one parent.
@@ -127,23 +124,23 @@ internal static class GeminiAdapter
     /// <summary>
     /// A missing key or a JSON null gives "". A non-string value makes GetValue throw.
     /// </summary>
-    internal static string S(JsonNode? o, string k) => o?[k]?.GetValue<string>() ?? "";
+    internal static string Str(JsonNode? o, string k) => o?[k]?.GetValue<string>() ?? "";
 
     /// <summary>Normalize a Gemini event payload to the Claude-shaped event.
     /// Returns (canonicalName, payload).</summary>
     public static (string CanonicalName, JsonObject Payload) Normalize(JsonObject d)
     {
-        var ge = S(d, "hook_event_name");
+        var ge = Str(d, "hook_event_name");
         var payload = new JsonObject {
-            ["session_id"] = S(d, "session_id"),
-            ["cwd"]        = S(d, "cwd"),
+            ["session_id"] = Str(d, "session_id"),
+            ["cwd"]        = Str(d, "cwd"),
         };
         // transcript_path is copied only when the key holds a non-null value.
-        if (d["transcript_path"] != null) payload["transcript_path"] = S(d, "transcript_path");
-        var ts = S(d, "timestamp");
+        if (d["transcript_path"] != null) payload["transcript_path"] = Str(d, "transcript_path");
+        var ts = Str(d, "timestamp");
         if (ts.Length > 0) payload["timestamp"] = ts;
 
-        var toolName = S(d, "tool_name");
+        var toolName = Str(d, "tool_name");
         var toolInput = d["tool_input"];
 
         switch (ge)
@@ -151,11 +148,11 @@ internal static class GeminiAdapter
             case "SessionStart":
                 payload["hook_event_name"] = "SessionStart";
                 // An empty or missing source falls back to "startup".
-                payload["source"] = S(d, "source").Length > 0 ? S(d, "source") : "startup";
+                payload["source"] = Str(d, "source").Length > 0 ? Str(d, "source") : "startup";
                 break;
             case "BeforeAgent":
                 payload["hook_event_name"] = "UserPromptSubmit";
-                payload["prompt"] = S(d, "prompt");
+                payload["prompt"] = Str(d, "prompt");
                 break;
             case "BeforeTool":
             {
@@ -165,7 +162,7 @@ internal static class GeminiAdapter
                 payload["tool_input"] = inp;
                 // The id uses the raw Gemini tool name, not the mapped one. With no timestamp it
                 // ends in a colon, e.g. "s1:run_shell_command:".
-                payload["tool_use_id"] = $"{S(d, "session_id")}:{toolName}:{ts}";
+                payload["tool_use_id"] = $"{Str(d, "session_id")}:{toolName}:{ts}";
                 break;
             }
             case "AfterTool":
@@ -198,7 +195,7 @@ internal static class GeminiAdapter
             case "SessionEnd":
                 payload["hook_event_name"] = "SessionEnd";
                 // An empty or missing reason falls back to "exit".
-                payload["reason"] = S(d, "reason").Length > 0 ? S(d, "reason") : "exit";
+                payload["reason"] = Str(d, "reason").Length > 0 ? Str(d, "reason") : "exit";
                 break;
             case "PreCompress":
                 payload["hook_event_name"] = "PreCompact";

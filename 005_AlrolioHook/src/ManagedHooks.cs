@@ -17,7 +17,7 @@ internal static class ManagedHooks
     public const string Marker = "wax-hook";
 
     /// ALROLIO_MANAGED_PREFIX re-roots the fixed POSIX install locations onto a test/CI prefix (unset = real system paths).
-    static string P(params string[] parts)
+    static string ManagedPath(params string[] parts)
     {
         var abs = Path.Combine(parts);
         var prefix = Environment.GetEnvironmentVariable("ALROLIO_MANAGED_PREFIX") ?? "";
@@ -36,14 +36,14 @@ internal static class ManagedHooks
     static string ProgramFiles =>
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);          // C:\Program Files
 
-    public static string ClaudeDropIn => P(ProgramFiles, "ClaudeCode", "managed-settings.d", "50-alrolio-hooks.json");
-    public static string CursorFile => P(ProgramData, "Cursor", "hooks.json");
-    public static string DevinFile => P(ProgramData, "Devin", "hooks.json");
+    public static string ClaudeDropIn => ManagedPath(ProgramFiles, "ClaudeCode", "managed-settings.d", "50-alrolio-hooks.json");
+    public static string CursorFile => ManagedPath(ProgramData, "Cursor", "hooks.json");
+    public static string DevinFile => ManagedPath(ProgramData, "Devin", "hooks.json");
     /// <summary>The pre-Devin Windsurf/Cascade location. No longer installed, but the managed-state
     /// check still recognizes it so a machine that wrote it under the old name reads as installed.</summary>
-    public static string WindsurfLegacyFile => P(ProgramData, "Windsurf", "hooks.json");
-    public static string CopilotFile => P(ProgramData, "GitHub", "Copilot", "policy.d", "alrolio.json");
-    public static string CoworkPluginDir => P(ProgramFiles, "Claude", "org-plugins", "alrolio");
+    public static string WindsurfLegacyFile => ManagedPath(ProgramData, "Windsurf", "hooks.json");
+    public static string CopilotFile => ManagedPath(ProgramData, "GitHub", "Copilot", "policy.d", "alrolio.json");
+    public static string CoworkPluginDir => ManagedPath(ProgramFiles, "Claude", "org-plugins", "alrolio");
     public static string CoworkManifest => Path.Combine(CoworkPluginDir, ".claude-plugin", "plugin.json");
     public static string CoworkHooksFile => Path.Combine(CoworkPluginDir, "hooks", "hooks.json");
 

@@ -1,12 +1,8 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
-using System.Text;
+using System.Globalization;
+using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Threading;
 using Alrolio.NetworkMonitor.Shared;
 
 namespace Alrolio.Hook;
@@ -119,7 +115,7 @@ public sealed class ObserveClient
             ["agent_slug"] = agentSlug,
             ["agent_type"] = agentType,
             ["date"] = string.IsNullOrEmpty(date)
-                ? DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
+                ? DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                 : date,
         };
         // Foundation 4/4a: this device's OWN where — set only from the device's own
@@ -395,7 +391,7 @@ public sealed class ObserveClient
             // `X-Wax-Key` is the canonical credential header.
             req.Headers.Add("X-Wax-Key", Config.ApiKey);
             req.Content = new ByteArrayContent(body);
-            req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+            req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
             // Non-success statuses do not throw here. Only transport-level problems, including the
             // client timeout, reach the catch and come back as an error.

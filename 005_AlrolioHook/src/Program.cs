@@ -17,7 +17,7 @@ internal static class Program
         string app = "claude";
         string? appOverride = null;
         string? editor = null;
-        string? gemUninstallEditor = null;
+        string? uninstallEditor = null;
         string? installManaged = null;
         string? managedState = null;
         bool activeState = true;
@@ -43,14 +43,14 @@ internal static class Program
             else if (args[i] == "--install-cline") { editor = "cline"; }
             else if (args[i] == "--install-opencode") { editor = "opencode"; }
             else if (args[i] == "--install-antigravity") { editor = "antigravity"; }
-            else if (args[i] == "--uninstall-cursor") { gemUninstallEditor = "cursor"; }
-            else if (args[i] == "--uninstall-copilot") { gemUninstallEditor = "copilot"; }
-            else if (args[i] == "--uninstall-windsurf") { gemUninstallEditor = "windsurf"; }
-            else if (args[i] == "--uninstall-codex") { gemUninstallEditor = "codex"; }
-            else if (args[i] == "--uninstall-gemini") { gemUninstallEditor = "gemini"; }
-            else if (args[i] == "--uninstall-cline") { gemUninstallEditor = "cline"; }
-            else if (args[i] == "--uninstall-opencode") { gemUninstallEditor = "opencode"; }
-            else if (args[i] == "--uninstall-antigravity") { gemUninstallEditor = "antigravity"; }
+            else if (args[i] == "--uninstall-cursor") { uninstallEditor = "cursor"; }
+            else if (args[i] == "--uninstall-copilot") { uninstallEditor = "copilot"; }
+            else if (args[i] == "--uninstall-windsurf") { uninstallEditor = "windsurf"; }
+            else if (args[i] == "--uninstall-codex") { uninstallEditor = "codex"; }
+            else if (args[i] == "--uninstall-gemini") { uninstallEditor = "gemini"; }
+            else if (args[i] == "--uninstall-cline") { uninstallEditor = "cline"; }
+            else if (args[i] == "--uninstall-opencode") { uninstallEditor = "opencode"; }
+            else if (args[i] == "--uninstall-antigravity") { uninstallEditor = "antigravity"; }
         }
 
         // Managed state: whether one host's managed enforcement is installed, for the desktop app.
@@ -89,11 +89,11 @@ internal static class Program
         }
 
         // Uninstall mode: remove Alrolio hooks from per-editor user config.
-        if (gemUninstallEditor != null)
+        if (uninstallEditor != null)
         {
             // Any name not listed falls through to Cursor. In practice that is "cursor", because
             // only the flags above set this variable.
-            var removed = gemUninstallEditor switch
+            var removed = uninstallEditor switch
             {
                 "copilot" => CopilotAdapter.Uninstall(),
                 "windsurf" => WindsurfAdapter.Uninstall(),
@@ -251,18 +251,18 @@ internal static class Program
                 {
                 case "mcp__workspace__bash":
                 case "mcp__workspace__shell":
-                    // Missing command or description fields become "" through Prog, so the
+                    // Missing command or description fields become "" through Str, so the
                     // rewritten input always has both keys.
                     cow["tool_name"] = "Bash";
                     cow["tool_input"] = new JsonObject
                     {
-                        ["command"] = Prog(toolIn, "command"),
-                        ["description"] = Prog(toolIn, "description"),
+                        ["command"] = Str(toolIn, "command"),
+                        ["description"] = Str(toolIn, "description"),
                     };
                     break;
                 case "mcp__workspace__web_fetch":
                     cow["tool_name"] = "WebFetch";
-                    cow["tool_input"] = new JsonObject { ["url"] = Prog(toolIn, "url") };
+                    cow["tool_input"] = new JsonObject { ["url"] = Str(toolIn, "url") };
                     break;
                 }
                 HookOutcome cow2;
@@ -465,7 +465,7 @@ internal static class Program
     {
         // Environment.ProcessPath can be null, for example when the host cannot determine it.
         var p = Environment.ProcessPath;
-        if (!string.IsNullOrEmpty(p)) return p!;
+        if (!string.IsNullOrEmpty(p)) return p;
         // No process path: fall back to the binary in the app directory.
         return AppContext.BaseDirectory + "wax-hook.exe";
     }
@@ -473,5 +473,5 @@ internal static class Program
     /// <summary>
     /// A missing object or key gives "". A value that is not a string makes GetValue throw.
     /// </summary>
-    internal static string? Prog(JsonNode? o, string k) => o?[k]?.GetValue<string>() ?? "";
+    internal static string? Str(JsonNode? o, string k) => o?[k]?.GetValue<string>() ?? "";
 }

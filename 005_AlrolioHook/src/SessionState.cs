@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Alrolio.Hook;
@@ -23,7 +24,7 @@ public sealed class SessionState
     /// <summary>
     /// Values are kept as raw JsonElement so each entry round-trips without a typed model.
     /// </summary>
-    [JsonPropertyName("pending_subagent_spans")] public Dictionary<string, System.Text.Json.JsonElement> PendingSubagentSpans { get; set; } = new();
+    [JsonPropertyName("pending_subagent_spans")] public Dictionary<string, JsonElement> PendingSubagentSpans { get; set; } = new();
     [JsonPropertyName("modified_files")] public List<string> ModifiedFiles { get; set; } = new();
     [JsonPropertyName("cost_overage_emitted")] public bool CostOverageEmitted { get; set; }
     /// <summary>The cost of every transcript slice a Stop has read, held against the cost cap.</summary>

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Alrolio.Hook;
@@ -221,7 +222,7 @@ public static class ShellPaths
     private static List<string> Segments(string command)
     {
         var outp = new List<string>();
-        var cur = new System.Text.StringBuilder();
+        var cur = new StringBuilder();
         char quote = '\0';
         for (int i = 0; i < command.Length; i++)
         {
@@ -257,7 +258,7 @@ public static class ShellPaths
     private static List<string> Tokenize(string segment)
     {
         var outp = new List<string>();
-        var cur = new System.Text.StringBuilder();
+        var cur = new StringBuilder();
         char quote = '\0';
         foreach (char c in segment)
         {

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 
 namespace Alrolio.Hook;
@@ -142,7 +143,7 @@ public static class Transcript
 
         // Resume from the saved byte offset when it lies within the file.
         var slice = startOffset > 0 && startOffset <= bytes.Length ? bytes[startOffset..] : bytes;
-        var textAll = System.Text.Encoding.UTF8.GetString(slice);
+        var textAll = Encoding.UTF8.GetString(slice);
         var linesAll = textAll.Split('\n');
         // On resume the first line is skipped as possibly partial, unless the offset lands exactly
         // on a line start.
@@ -193,8 +194,8 @@ public static class Transcript
                 // message.usage. Model and token fields are read only from that one object.
                 if (root.TryGetProperty("modelMetadata", out var mm) && mm.ValueKind == JsonValueKind.Object)
                 { usageObj = mm; hasUsage = true; }
-                else if (root.TryGetProperty("usage", out var root_usage) && root_usage.ValueKind == JsonValueKind.Object)
-                { usageObj = root_usage; hasUsage = true; }
+                else if (root.TryGetProperty("usage", out var rootUsage) && rootUsage.ValueKind == JsonValueKind.Object)
+                { usageObj = rootUsage; hasUsage = true; }
 
                 JsonElement msgObj = default;
                 bool hasMsg = root.TryGetProperty("message", out msgObj) && msgObj.ValueKind == JsonValueKind.Object;

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Alrolio.NetworkMonitor.Shared;
-
 namespace Alrolio.Hook;
 
 /// <summary>

@@ -15,7 +15,6 @@
 namespace Alrolio.Hook;
 
 using System.Text.Json;
-using Alrolio.NetworkMonitor.Shared;
 
 public static class WindsurfAdapter
 {

@@ -1,10 +1,6 @@
 // Client-side DLP: scans text and JSON trees against the builtin + operator-defined
 // secret and PII patterns, with luhn/card/ssn/uuid/anti-cue verification.
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -41,7 +37,7 @@ public static class Dlp
     // Operator overrides pulled from the central Guard policy.
     private static readonly object Gate = new object();
     private static (string Type, Regex Rx)[]? _override;
-    private static HashSet<string> _customTypes = new HashSet<string>(System.StringComparer.Ordinal);
+    private static HashSet<string> _customTypes = new HashSet<string>(StringComparer.Ordinal);
     private static string _overrideSource = "";
 
     private static (string Type, Regex Rx)[] Patterns
@@ -70,7 +66,7 @@ public static class Dlp
             {
                 // A copy, so callers cannot change the live set and later refreshes do not change
                 // what they hold.
-                return new HashSet<string>(_customTypes, System.StringComparer.Ordinal);
+                return new HashSet<string>(_customTypes, StringComparer.Ordinal);
             }
         }
     }
@@ -98,18 +94,18 @@ public static class Dlp
         {
             string[] candidates =
             {
-                System.IO.Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
+                Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     ".alrolio", "guard-effective.json"),
-                System.IO.Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
+                Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "Alrolio", "guard-effective.json"),
             };
             // The user profile copy wins over the machine-wide copy; only the first existing file
             // is applied.
             foreach (string candidate in candidates)
             {
-                if (System.IO.File.Exists(candidate))
+                if (File.Exists(candidate))
                 {
                     ApplyOverrides(candidate);
                     return;
@@ -133,7 +129,7 @@ public static class Dlp
         {
             // The file may hold either the raw policy or a wrapper with an "effective" object; any
             // read or parse failure falls back to the builtins.
-            using var doc = JsonDocument.Parse(System.IO.File.ReadAllBytes(guardFilePath));
+            using var doc = JsonDocument.Parse(File.ReadAllBytes(guardFilePath));
             var root = doc.RootElement;
             ApplyOverrides(root.ValueKind == JsonValueKind.Object
                            && root.TryGetProperty("effective", out var eff)
@@ -172,13 +168,13 @@ public static class Dlp
             if (!usable)
             {
                 _override = null;
-                _customTypes = new HashSet<string>(System.StringComparer.Ordinal);
+                _customTypes = new HashSet<string>(StringComparer.Ordinal);
                 return;
             }
 
-            var byType = new Dictionary<string, Regex>(System.StringComparer.Ordinal);
+            var byType = new Dictionary<string, Regex>(StringComparer.Ordinal);
             var order = new List<string>();
-            var builtinTypes = new HashSet<string>(System.StringComparer.Ordinal);
+            var builtinTypes = new HashSet<string>(StringComparer.Ordinal);
             foreach ((string t, Regex rx) in BuiltinPatterns)
             {
                 byType[t] = rx;
@@ -186,7 +182,7 @@ public static class Dlp
                 builtinTypes.Add(t);
             }
 
-            var customTypes = new HashSet<string>(System.StringComparer.Ordinal);
+            var customTypes = new HashSet<string>(StringComparer.Ordinal);
             foreach (var e in arr.EnumerateArray())
             {
                 try
@@ -253,7 +249,7 @@ public static class Dlp
                     }
                     // The 250 ms match timeout applies only to operator patterns; builtins are
                     // built with no timeout.
-                    var rx = new Regex(body, opts, System.TimeSpan.FromMilliseconds(250));
+                    var rx = new Regex(body, opts, TimeSpan.FromMilliseconds(250));
                     if (!order.Contains(t))
                     {
                         // A new type goes just ahead of email, so operator patterns get first
@@ -429,7 +425,7 @@ public static class Dlp
         "|tracking|shipment)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    private static readonly HashSet<string> AntiCueTypes = new HashSet<string>(System.StringComparer.Ordinal)
+    private static readonly HashSet<string> AntiCueTypes = new HashSet<string>(StringComparer.Ordinal)
     {
         "credit_card",
         "iban",
@@ -439,7 +435,7 @@ public static class Dlp
     {
         // Looks back at most AntiCueWindow chars, clipped at the start of the text; the match
         // itself is not included.
-        int from = System.Math.Max(0, start - AntiCueWindow);
+        int from = Math.Max(0, start - AntiCueWindow);
         return AntiCueRx.IsMatch(text[from..start]);
     }
 
@@ -451,7 +447,7 @@ public static class Dlp
     /// wherever it is armed.</summary>
     public static HashSet<string> Detect(string text, ISet<string> types)
     {
-        var found = new HashSet<string>(System.StringComparer.Ordinal);
+        var found = new HashSet<string>(StringComparer.Ordinal);
         if (string.IsNullOrEmpty(text) || types == null)
         {
             return found;
@@ -539,7 +535,7 @@ public static class Dlp
         // A null input also yields an empty string and no findings.
         if (string.IsNullOrEmpty(text))
         {
-            return new Result("", System.Array.Empty<Finding>());
+            return new Result("", Array.Empty<Finding>());
         }
 
         var found = new List<Finding>();
@@ -627,7 +623,7 @@ public static class Dlp
     /// </summary>
     public static (object? Value, IReadOnlyList<Finding> Findings) RedactJson(JsonElement el)
     {
-        var tally = new Dictionary<string, int>(System.StringComparer.Ordinal);
+        var tally = new Dictionary<string, int>(StringComparer.Ordinal);
         var val = RedactElement(el, tally);
         var findings = tally.Select(kv => new Finding(kv.Key, kv.Value)).ToList();
         return (val, findings);
