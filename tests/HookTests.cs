@@ -6,7 +6,7 @@ namespace Alrolio.Tests;
 [Collection("machine")]
 public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
 {
-    private static readonly string WaxHook = Built.Output("005_AlrolioHook", "wax-hook");
+    private static readonly string WaxHook = Built.Output("Alrolio.Hook", "wax-hook");
     private readonly string _home = Built.NewHome();
 
     private Dictionary<string, string> Env(string? slug = "acme-claude", string? url = null) => new()
