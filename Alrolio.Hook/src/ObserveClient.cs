@@ -86,7 +86,7 @@ public sealed class ObserveClient
         if (!string.IsNullOrEmpty(sessionId))
             body["session_id"] = sessionId;
         // An explicit agent_slug wins; otherwise the configured AgentSlug goes out
-        // as the explicit AN-9 hook identity — the same key the gateway recorder
+        // as the explicit hook identity — the same key the gateway recorder
         // sends, so hook and gateway agree on agent.slug for one agent.
         var slug = string.IsNullOrEmpty(agentSlug) ? Config.AgentSlug : agentSlug;
         if (!string.IsNullOrEmpty(slug))
@@ -118,7 +118,7 @@ public sealed class ObserveClient
                 ? DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                 : date,
         };
-        // Foundation 4/4a: this device's OWN where — set only from the device's own
+        // This device's OWN where — set only from the device's own
         // region (its device locale), NEVER reported about a third-party runtime.
         var deviceRegion = DeviceRegionIso();
         // When the region can't be read, the key is left out instead of sending an empty string or
@@ -212,9 +212,9 @@ public sealed class ObserveClient
     }
 
     /// <summary>
-    /// This device's OWN execution region as a lowercase ISO 3166-1 alpha-2 code, or
+    /// This device's OWN execution region as an upper-case ISO 3166-1 alpha-2 code, or
     /// null when it can't be read. Captured from the device's own regional setting —
-    /// NEVER a third-party model runtime's location (Foundation 4/4a). Returned as-is
+    /// NEVER a third-party model runtime's location. Returned as-is
     /// and normalized server-side.
     /// </summary>
     private static string? DeviceRegionIso()
@@ -252,7 +252,7 @@ public sealed class ObserveClient
             body["user_id"] = userId;
         if (!string.IsNullOrEmpty(userGroup))
             body["user_group"] = userGroup;
-        // Foundation 4/4a: the device samples its OWN where (its device locale) so the
+        // The device samples its OWN where (its device locale) so the
         // bridge ingress can attribute this execution's region. NEVER runtime-derived.
         var deviceRegion = DeviceRegionIso();
         // Metadata is attached only when a region was read; otherwise the body has no metadata key
@@ -377,7 +377,7 @@ public sealed class ObserveClient
     }
 
     /// <summary>Single POST attempt. Stamps the X-Alrolio-Plane header so the control plane
-    /// enforces the right lane (only-our-hook-writes enforcement, NC-7). Returns
+    /// enforces the right lane (only-our-hook-writes enforcement). Returns
     /// (rawResponseBody, statusCode, exception?) — exception is non-null only for
     /// transport-level failures. Response body is captured so it can be logged,
     /// not merely drained.</summary>
