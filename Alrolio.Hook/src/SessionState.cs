@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Alrolio.Hook;
 
-/// <summary>Parity session state (design-spec §2.10).</summary>
+/// <summary>Parity session state.</summary>
 public sealed class SessionState
 {
     /// <summary>

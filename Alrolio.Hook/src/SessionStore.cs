@@ -4,15 +4,14 @@ using System.Text.Json.Serialization;
 namespace Alrolio.Hook;
 
 /// <summary>
-/// Per-session state JSON persistence plus a per-session lock (design-spec
-/// §2.10).
+/// Per-session state JSON persistence plus a per-session lock.
 /// </summary>
 public static class SessionStore
 {
     public static readonly TimeSpan StateTtl = TimeSpan.FromHours(24);
 
     // Field names serialize via explicit [JsonPropertyName] attrs on
-    // SessionState (design-spec §2.10).
+    // SessionState.
     private static readonly JsonSerializerOptions SerializerOptions = new()
     {
         DefaultIgnoreCondition = JsonIgnoreCondition.Never,
@@ -47,7 +46,7 @@ public static class SessionStore
         => Path.Combine(ScopedStateDir(), sessionId + ".json");
 
     /// <summary>Per-session advisory lock for the full read-modify-write cycle
-    /// (design-spec §3). Caller disposes; best-effort.</summary>
+    /// Caller disposes; best-effort.</summary>
     public static IDisposable? AcquireLock(string sessionId)
     {
         // Fail-open by construction: on timeout / unavailability / null id,
@@ -157,7 +156,7 @@ public static class SessionStore
     }
 }
 
-/// <summary>Per-session named mutex (design-spec §3).</summary>
+/// <summary>Per-session named mutex.</summary>
 internal sealed class SessionLock : IDisposable
 {
     private static readonly TimeSpan AcquireTimeout = TimeSpan.FromSeconds(3);

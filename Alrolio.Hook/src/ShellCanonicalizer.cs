@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 namespace Alrolio.Hook;
 
 /// <summary>
-/// Bounded shell canonical-form generator for guard.evaluate() inputs (guard-spec
-/// §R2, O2). Deterministic and in-process; never shells out. Adversarial decode
+/// Bounded shell canonical-form generator for guard.evaluate() inputs.
+/// Deterministic and in-process; never shells out. Adversarial decode
 /// chains (base64, rot13, a substitution whose OUTPUT becomes code) are
 /// explicitly out of scope.
 /// </summary>
@@ -162,8 +162,7 @@ public static class ShellCanonicalizer
     }
 
     /// <summary>Blank heredoc bodies so their text is not emitted as fake
-    /// executed commands (guard-spec §R2 O2 — “bodies are data never
-    /// executed”).</summary>
+    /// executed commands (“bodies are data never executed”).</summary>
     public static string StripHeredocBodies(string command)
     {
         if (!command.Contains("<<"))
