@@ -118,12 +118,12 @@ internal static class ClineAdapter
                 // does not share nodes with the source document.
                 return ("LS", input?.DeepClone());
             case "search_codebase":
-                var quips = new List<string>();
+                var queries = new List<string>();
                 // queries is preferred; a scalar or array input is treated as the queries itself,
                 // and any other object yields an empty pattern.
                 var sq = (input as JsonObject)?["queries"] ?? (input is JsonValue || input is JsonArray ? input : null);
-                CollectStrings(sq, quips);
-                return ("Grep", new JsonObject { ["pattern"] = string.Join(" ", quips) });
+                CollectStrings(sq, queries);
+                return ("Grep", new JsonObject { ["pattern"] = string.Join(" ", queries) });
             case "search_files":
             case "grep":
                 return ("Grep", input?.DeepClone());
@@ -149,11 +149,11 @@ internal static class ClineAdapter
                 // Spaces in the server name become underscores so the composed name stays one
                 // token, e.g. "my server" gives "mcp__my_server__tool".
                 var srv = Str(input, "server_name").Replace(" ", "_");
-                var twc = Str(input, "tool_name");
+                var mcpTool = Str(input, "tool_name");
                 // arguments arrive either structured (object) or as a JSON string.
                 JsonNode? args = input?["arguments"] is JsonObject ao ? ao.DeepClone()
                                  : TryParseObject(Str(input, "arguments"));
-                return ("mcp__" + srv + "__" + twc, args ?? new JsonObject());
+                return ("mcp__" + srv + "__" + mcpTool, args ?? new JsonObject());
             case "task":
             case "new_task":
                 return ("Task", new JsonObject
