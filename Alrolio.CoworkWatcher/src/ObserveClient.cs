@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Alrolio.NetworkMonitor.Shared;
@@ -174,7 +175,7 @@ public sealed class ObserveClient
         {
             Console.WriteLine($"[DRY] POST {path}\n      {JsonSerializer.Serialize(body)}");
             var fake = "{\"run_id\":\"dryrun\",\"workflow_id\":\"dryrun-wf\",\"started_at\":\"\",\"date\":\""
-                       + DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "\",\"created\":true}";
+                       + DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "\",\"created\":true}";
             // Clone detaches the element from the JsonDocument, which is never disposed here.
             return JsonDocument.Parse(fake).RootElement.Clone();
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -90,7 +91,7 @@ public static class Program
 
         if (events.Count > 0)
         {
-            var today = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            var today = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             var run = client.StartDailyRun(slug, AgentType, today, HardwareIdentity.TryRead());
             // Without today's run nothing is sent and no offset moves, so the next pass retries.
             if (run is null || string.IsNullOrEmpty(run.RunId)) return false;
