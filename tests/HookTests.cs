@@ -180,23 +180,23 @@ public sealed class HookTests(ControlPlane cp) : IClassFixture<ControlPlane>
     {
         Guard("""{"rules":[{"name":"no-rm","tool":"Bash","pattern":"rm -rf","action":"deny","message":"no recursive delete"}]}""");
         const string reason = "Alrolio guard: no recursive delete [rule: no-rm]";
-        (int, string) Run(string app, string stdin, params string[] more) => Hook(stdin, null, ["--app", app, .. more]);
+        (int Code, string Out) Run(string app, string stdin, params string[] more) => Hook(stdin, null, ["--app", app, .. more]);
 
         Assert.Equal((0, $$"""{"permission":"deny","user_message":"{{reason}}","agent_message":"{{reason}}"}"""),
             Run("cursor", """{"hook_event_name":"beforeShellExecution","conversation_id":"c1","command":"rm -rf /"}"""));
         Assert.Equal((2, ""), Run("windsurf", """{"agent_action_name":"pre_run_command","trajectory_id":"w1","tool_info":{"command_line":"rm -rf /"}}"""));
-        Assert.Contains("\"permissionDecision\":\"deny\"", Run("codex", """{"hook_event_name":"PreToolUse","session_id":"x1","tool_name":"Bash","tool_input":{"command":"rm -rf /"}}""").Item2);
+        Assert.Contains("\"permissionDecision\":\"deny\"", Run("codex", """{"hook_event_name":"PreToolUse","session_id":"x1","tool_name":"Bash","tool_input":{"command":"rm -rf /"}}""").Out);
         Assert.Equal((0, $$"""{"decision":"deny","reason":"{{reason}}"}"""),
             Run("gemini", """{"hook_event_name":"BeforeTool","session_id":"g1","tool_name":"run_shell_command","tool_input":{"command":"rm -rf /"}}"""));
         Assert.Equal((0, $$"""{"cancel":true,"errorMessage":"{{reason}}"}"""),
             Run("cline", """{"hookName":"PreToolUse","taskId":"t1","preToolUse":{"toolName":"execute_command","parameters":{"command":"rm -rf /"}}}"""));
-        Assert.Contains("\"permissionDecision\":\"deny\"", Run("opencode", """{"hook_event_name":"PreToolUse","session_id":"o1","tool_name":"Bash","tool_input":{"command":"rm -rf /"}}""").Item2);
+        Assert.Contains("\"permissionDecision\":\"deny\"", Run("opencode", """{"hook_event_name":"PreToolUse","session_id":"o1","tool_name":"Bash","tool_input":{"command":"rm -rf /"}}""").Out);
         var copilot = Run("copilot", """{"hook_event_name":"preToolUse","sessionId":"p1","toolName":"Bash","toolArgs":{"command":"rm -rf /"}}""");
-        Assert.Equal(2, copilot.Item1);
-        Assert.Contains("\"permissionDecision\":\"deny\"", copilot.Item2);
+        Assert.Equal(2, copilot.Code);
+        Assert.Contains("\"permissionDecision\":\"deny\"", copilot.Out);
         Assert.Equal((0, $$"""{"decision":"deny","reason":"{{reason}}"}"""),
             Run("antigravity", """{"conversationId":"a1","toolCall":{"name":"run_command","args":{"CommandLine":"rm -rf /"}}}""", "--event", "PreToolUse"));
-        Assert.Contains("\"permissionDecision\":\"deny\"", Run("cowork", """{"hook_event_name":"PreToolUse","session_id":"k1","tool_name":"mcp__workspace__bash","tool_input":{"command":"rm -rf /"}}""").Item2);
+        Assert.Contains("\"permissionDecision\":\"deny\"", Run("cowork", """{"hook_event_name":"PreToolUse","session_id":"k1","tool_name":"mcp__workspace__bash","tool_input":{"command":"rm -rf /"}}""").Out);
 
         // A harmless call passes on every host.
         Assert.Equal((0, """{"permission":"allow"}"""), Run("cursor", """{"hook_event_name":"beforeShellExecution","conversation_id":"c1","command":"ls"}"""));
