@@ -144,7 +144,7 @@ public sealed class HealthWorker : BackgroundService
             ClaudeHooks: BuildHookRegistration(),
             CodexHooks: BuildCodexRegistration(),
             BrowserExtensions: BuildBrowserExtensions(),
-            BrowserCaptureUploadHeld: SpoolUploadWorker.BrowserCaptureUploadAllowed() ? (bool?)null : true,
+            BrowserCaptureUploadHeld: SpoolUploadWorker.BrowserCaptureUploadAllowed() ? null : true,
             PolicyDir: BuildPolicyDir(),
             ApiUrl: apiUrl);
     }
@@ -357,7 +357,7 @@ public sealed class HealthWorker : BackgroundService
         return new PolicyDirState(
             Locked: layout.Locked,
             UserDirWritable: layout.UserDirWritable,
-            UsingFallback: usingFallback ? true : (bool?)null,
+            UsingFallback: usingFallback ? true : null,
             WritablePolicyFiles: audit.UserWritableFiles.Length > 0 ? audit.UserWritableFiles : null,
             SpoolBacklog: spool.Length,
             SpoolBacklogAgeS: backlogAge);

@@ -278,7 +278,7 @@ public static class McpConfigScanner
             using var doc = JsonDocument.Parse(File.ReadAllBytes(path));
             // The element is cloned because the JsonDocument is disposed on return; a non-object
             // root is treated like an unreadable file.
-            return doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.Clone() : (JsonElement?)null;
+            return doc.RootElement.ValueKind == JsonValueKind.Object ? doc.RootElement.Clone() : null;
         }
         catch { return null; }
     }
