@@ -20,8 +20,7 @@ public sealed class AppDiscoveryWorker : BackgroundService
     /// </summary>
     private static readonly TimeSpan InitialDelay = TimeSpan.FromSeconds(30);
 
-    // Second scan lands shortly after the first so `scanned_at` keeps changing for
-    // the dashboard's 2-cycle quorum.
+    // Second scan lands shortly after the first so `scanned_at` keeps changing.
     private static readonly TimeSpan SecondScanDelay = TimeSpan.FromMinutes(15);
 
     // A scan cycle that wedges inside a synchronous call stops the whole loop at the
